@@ -12,7 +12,6 @@ using TimeTracking.API;
 using TimeTracking.Helpers;
 using TimeTracking.Model;
 using TimeTracking.Model.DTO;
-using static TimeTracking.Model.Enum;
 using static TimeTracking.Model.WorkTime;
 
 namespace TimeTracking.Services
