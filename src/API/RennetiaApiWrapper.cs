@@ -1209,7 +1209,9 @@ namespace TimeTracking.API
         {
             if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
             {
-                var result = _authService.ApiAutorize().Result;
+                // Run off the caller's synchronization context: a Blazor event handler blocked
+                // here would otherwise wait forever for the authorization's continuations.
+                var result = Task.Run(() => _authService.ApiAutorize()).Result;
 
                 return _localStorageProveder.AccessToken;
             }
