@@ -117,7 +117,10 @@ public class AuthService : IAuthService
                 loginResult.user_email = userEmail;
                 _localStorage.SetLoginResult(loginResult);
                 _logger.LogInformation("SetLoginResult with refresh Token");
-                ((ApiAuthenticationStateProvider)_authenticationStateProvider).MarkUserAsAuthenticated(loginResult.user_email);
+                // The terminal's own token carries no user e-mail; a claim of null would throw
+                // and lose the retry that follows the refresh.
+                if (loginResult.user_email != null)
+                    ((ApiAuthenticationStateProvider)_authenticationStateProvider).MarkUserAsAuthenticated(loginResult.user_email);
             }
             else
             {
