@@ -57,8 +57,12 @@ namespace TimeTracking
 
             var cardReaderConfig = Configuration.GetSection("CardReader").Get<CardReaderConfig>() ?? new CardReaderConfig();
             services.AddSingleton(cardReaderConfig);
+            // "NFC" is the serial-port reader; "TCP" names a reader that has no address in the
+            // settings, so no physical reader is handed in for it.
             services.AddSingleton<ICardReader>(sp => new CompositeCardReader(
-                new List<ICardReader>(),
+                string.Equals(cardReaderConfig.Type, "NFC", StringComparison.OrdinalIgnoreCase)
+                    ? new List<ICardReader> { new NfcCardReader(sp.GetRequiredService<ILogger<NfcCardReader>>()) }
+                    : new List<ICardReader>(),
                 cardReaderConfig.EnableEmulator ? new CardReaderEmulator() : null,
                 sp.GetRequiredService<ILogger<CompositeCardReader>>()));
 
