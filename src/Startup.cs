@@ -106,7 +106,7 @@ namespace TimeTracking
             {
                 Task.Run(async () =>
                 {
-                    Window = await Electron.WindowManager.CreateWindowAsync();
+                    Window = await Electron.WindowManager.CreateWindowAsync($"http://localhost:{BridgeSettings.WebPort}/");
                     services.GetRequiredService<HotKeyService>().RegisterHotKeys();
                 });
             }

@@ -3,6 +3,7 @@
 // times saved to it live in memory until it stops. Start: dotnet run --project stubs/api-server
 using System.Globalization;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -10,13 +11,26 @@ var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 
 var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!;
-var accessTokens = new Dictionary<string, (string Account, DateTime Expires)>();
-var refreshTokens = new Dictionary<string, string>();
 var workingTimes = new List<StoredWorkingTime>();
 const int TokenSeconds = 3600;
 const string DateTimeFormat = "yyyy-MM-dd HH:mm:ss";
 
-string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+// Tokens are signed rather than stored, so they stay valid across a restart of the stand-in:
+// account, kind, expiry, a random part and the signature.
+var tokenKey = Encoding.UTF8.GetBytes((string)data["clientSecret"]!);
+string NewToken(string account, string kind, DateTime expires)
+{
+    var body = $"{Convert.ToBase64String(Encoding.UTF8.GetBytes(account))}.{kind}.{expires.Ticks}.{Convert.ToHexString(RandomNumberGenerator.GetBytes(8))}";
+    return body + "." + Convert.ToHexString(HMACSHA256.HashData(tokenKey, Encoding.UTF8.GetBytes(body)));
+}
+string? AccountOfToken(string token, string kind)
+{
+    var parts = token.Split('.');
+    if (parts.Length != 5 || parts[1] != kind || !long.TryParse(parts[2], out var ticks) || new DateTime(ticks) <= DateTime.Now)
+        return null;
+    var signature = Convert.ToHexString(HMACSHA256.HashData(tokenKey, Encoding.UTF8.GetBytes(string.Join('.', parts[..4]))));
+    return signature == parts[4] ? Encoding.UTF8.GetString(Convert.FromBase64String(parts[0])) : null;
+}
 
 IResult TokenError(string description) => Results.Json(new { error = "invalid_grant", error_description = description }, statusCode: 400);
 
@@ -36,28 +50,20 @@ app.MapPost("/oauth/v2/token", async (HttpRequest request) =>
     }
     else if (form["grant_type"] == "refresh_token")
     {
-        lock (refreshTokens)
-            if (!refreshTokens.Remove(form["refresh_token"].ToString(), out account))
-                return TokenError("Invalid refresh token");
+        account = AccountOfToken(form["refresh_token"].ToString(), "refresh");
+        if (account == null)
+            return TokenError("Invalid refresh token");
     }
     else
         return TokenError("Unsupported grant type");
 
-    var accessToken = NewToken();
-    var refreshToken = NewToken();
-    lock (accessTokens)
-        accessTokens[accessToken] = (account, DateTime.Now.AddSeconds(TokenSeconds));
-    lock (refreshTokens)
-        refreshTokens[refreshToken] = account;
+    var accessToken = NewToken(account, "access", DateTime.Now.AddSeconds(TokenSeconds));
+    var refreshToken = NewToken(account, "refresh", DateTime.Now.AddDays(30));
     return Results.Json(new { access_token = accessToken, expires_in = TokenSeconds, token_type = "bearer", scope = (string?)null, refresh_token = refreshToken });
 });
 
 // Every api route takes the access token in the query; an unknown or expired one answers 403.
-string? AccountOf(HttpRequest request)
-{
-    lock (accessTokens)
-        return accessTokens.TryGetValue(request.Query["access_token"].ToString(), out var token) && token.Expires > DateTime.Now ? token.Account : null;
-}
+string? AccountOf(HttpRequest request) => AccountOfToken(request.Query["access_token"].ToString(), "access");
 
 app.MapGet("/api/users/fetch", (HttpRequest request) =>
 {
