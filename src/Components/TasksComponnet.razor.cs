@@ -249,6 +249,7 @@ namespace TimeTracking.Components
             }
 
             tasksHasLoaded = true;
+            appStateEventHelper.SetIsWorkTimeCountingState(runningTask.IsRunning, ForceToNotify: true);
             hasAnyTask = taskList?.Any() ?? false;
             // Break path: the logout countdown starts at once and the method returns early. The
             // idle checker and the auto-start below never run in this state, so the break handler
@@ -511,6 +512,7 @@ namespace TimeTracking.Components
             // task as running even while the stop is still in progress.
             stopped.IsRunning = false;
             await workingTimeService.StopTaskAsync((int)startedId, Services.FinishStatus.FinishByUser);
+            appStateEventHelper.SetIsWorkTimeCountingState(false);
             Console.WriteLine("StopTaskProcedure" );
             // Stopping always ends the session; the user is sent to login right after.
             await LogOut();
@@ -584,6 +586,7 @@ namespace TimeTracking.Components
             try
             {
                 await workingTimeService.StartAndStopTaskAsync(started, currentAmout);
+                appStateEventHelper.SetIsWorkTimeCountingState(true);
             }
             catch (InvalidOperationException ex)
             {

@@ -39,9 +39,19 @@ namespace TimeTracking.Services {
         }
 
         /// <summary>
-        /// Always returns true, so a scheduled run completes without side effects.
+        /// Switches the logged-in user's running task over midnight: it is stopped at 23:59:59 and
+        /// started again at 00:00:00. Returns whether a task was switched.
         /// </summary>
         async Task<bool> GuardMidnigthWorkingTime() {
+            if (!_appStateService.IsUserLogin || _appStateService.User == null) {
+                return false;
+            }
+            var runningTask = (await _taskService.GetTasksForUserAsync()).FirstOrDefault(t => t.IsRunning);
+            if (runningTask == null) {
+                return false;
+            }
+            _logger.LogInformation($"Midnight switch of task {runningTask.TaskId} for user {_appStateService.User.UserId}");
+            await _workingTimeService.StartAndStopTaskAsync(runningTask, (int)runningTask.CurrentTimeAmount.TotalSeconds, atMidnight: true);
             return true;
         }
 

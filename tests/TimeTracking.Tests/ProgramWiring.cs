@@ -30,6 +30,7 @@ public sealed class ProgramWiring : IDisposable
         var services = new ServiceCollection();
         services.AddSingleton<IConfiguration>(config);
         services.AddLogging();
+        services.AddSingleton<Microsoft.AspNetCore.Hosting.IWebHostEnvironment>(new HostEnvironment());
         new Startup(config).ConfigureServices(services);
         services.AddHttpClient("rennetiaApi").ConfigurePrimaryHttpMessageHandler(() => Api);
         Services = services.BuildServiceProvider();
@@ -54,6 +55,16 @@ public sealed class ProgramWiring : IDisposable
     }
 
     public void Dispose() => Services.Dispose();
+
+    private sealed class HostEnvironment : Microsoft.AspNetCore.Hosting.IWebHostEnvironment
+    {
+        public string ApplicationName { get; set; } = "TimeTracking";
+        public string EnvironmentName { get; set; } = "Production";
+        public string ContentRootPath { get; set; } = AppContext.BaseDirectory;
+        public string WebRootPath { get; set; } = AppContext.BaseDirectory;
+        public Microsoft.Extensions.FileProviders.IFileProvider ContentRootFileProvider { get; set; } = new Microsoft.Extensions.FileProviders.NullFileProvider();
+        public Microsoft.Extensions.FileProviders.IFileProvider WebRootFileProvider { get; set; } = new Microsoft.Extensions.FileProviders.NullFileProvider();
+    }
 }
 
 /// <summary>

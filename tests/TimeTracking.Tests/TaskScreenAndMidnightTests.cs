@@ -1,0 +1,100 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Quartz;
+using TimeTracking.Components;
+using TimeTracking.Model;
+using TimeTracking.Services;
+
+namespace TimeTracking.Tests;
+
+public class TaskScreenAndMidnightTests
+{
+    private static async Task<ProgramWiring> LoggedInWithOneTask(Dictionary<string, string?>? settings = null)
+    {
+        var wiring = new ProgramWiring(settings);
+        ProgramWiring.AddUser(101, "04A1B2C3D4");
+        using (var db = new Context())
+        {
+            db.Tasks.Add(new WorkingTaskBase { TaskId = 5001, RevisionId = 9001, ResponsibilityUserId = 101, TaskName = "Montaż", TaskNumber = "Z-5001", Status = "At work", SystemUpdateAt = DateTime.Now });
+            db.SaveChanges();
+        }
+        await wiring.Get<IAuthService>().Login(new LoginModel { Email = "04A1B2C3D4" });
+        return wiring;
+    }
+
+    private static WorkTime[] WorkTimes()
+    {
+        using var db = new Context();
+        return db.WorkTime.OrderBy(w => w.Id).ToArray();
+    }
+
+    [Fact]
+    public async Task MidnightJob_SwitchesLoggedInUsersRunningTaskOverMidnight()
+    {
+        using var wiring = await LoggedInWithOneTask();
+        var job = (IJob)wiring.Get<MidnigthWorkTimeSchitchService>();
+        using (var db = new Context())
+        {
+            db.WorkTime.Add(new WorkTime { UserId = 101, RevId = 9001, TaskId = 5001, StartDateTime = DateTime.Today.AddHours(-2), StartTerminalId = "TERMINAL-01" });
+            db.SaveChanges();
+        }
+
+        await job.Execute(null!);
+
+        var workTimes = WorkTimes();
+        Assert.Equal(2, workTimes.Length);
+        Assert.Equal((DateTime.Today.AddSeconds(-1), (int)FinishStatus.FinishByUser), (workTimes[0].StopDateTime, workTimes[0].FinishStatus));
+        Assert.Equal((DateTime.Today, 5001, (int)FinishStatus.InProgress), (workTimes[1].StartDateTime, workTimes[1].TaskId, workTimes[1].FinishStatus));
+
+        wiring.AppState.NotifyIsUserLoggedOut();
+        await job.Execute(null!);
+        Assert.Equal(2, WorkTimes().Length);
+    }
+
+    [Fact]
+    public async Task TaskScreen_StartSetsWorkTimeCounting_AndStopAtEndOfCountdownAfterLoginClearsIt()
+    {
+        using var wiring = await LoggedInWithOneTask(new() { ["AutoLogout:CountdownSeconds"] = "1" });
+        var notifications = 0;
+        wiring.AppState.OnIsWorkTimeCountingChanged += () => notifications++;
+
+        await RenderTaskScreen(wiring);
+        Assert.True(wiring.AppState.IsWorkTimeCounting);
+        Assert.Equal(2, notifications);
+        Assert.Equal(FinishStatus.InProgress, (FinishStatus)Assert.Single(WorkTimes()).FinishStatus);
+
+        await wiring.Get<IAuthService>().Login(new LoginModel { Email = "04A1B2C3D4" });
+        await RenderTaskScreen(wiring, TimeSpan.FromSeconds(3));
+        Assert.False(wiring.AppState.IsWorkTimeCounting);
+        Assert.Equal(FinishStatus.FinishByUser, (FinishStatus)Assert.Single(WorkTimes()).FinishStatus);
+    }
+
+    private static async Task RenderTaskScreen(ProgramWiring wiring, TimeSpan? keepOpen = null)
+    {
+        using var scope = wiring.Services.CreateScope();
+        var provider = new ScreenServices(scope.ServiceProvider);
+        await using var renderer = new HtmlRenderer(provider, provider.GetRequiredService<ILoggerFactory>());
+        await renderer.Dispatcher.InvokeAsync(() => renderer.RenderComponentAsync<TasksComponnet>());
+        await Task.Delay(keepOpen ?? TimeSpan.Zero);
+    }
+
+    /// <summary>
+    /// The program's services with a navigation manager that a page rendered outside a circuit
+    /// can use.
+    /// </summary>
+    private sealed class ScreenServices(IServiceProvider inner) : IServiceProvider
+    {
+        private readonly NavigationManager _navigation = new TestNavigationManager();
+
+        public object? GetService(Type serviceType) => serviceType == typeof(NavigationManager) ? _navigation : inner.GetService(serviceType);
+    }
+
+    private sealed class TestNavigationManager : NavigationManager
+    {
+        public TestNavigationManager() => Initialize("http://localhost/", "http://localhost/");
+
+        protected override void NavigateToCore(string uri, NavigationOptions options) => Uri = ToAbsoluteUri(uri).ToString();
+    }
+}
