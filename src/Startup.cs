@@ -56,7 +56,6 @@ namespace TimeTracking
             services.AddSingleton<NotificationService>();
 
             var cardReaderConfig = Configuration.GetSection("CardReader").Get<CardReaderConfig>() ?? new CardReaderConfig();
-            services.AddSingleton(cardReaderConfig);
             // "NFC" is the serial-port reader; "TCP" names a reader that has no address in the
             // settings, so no physical reader is handed in for it.
             services.AddSingleton<ICardReader>(sp => new CompositeCardReader(

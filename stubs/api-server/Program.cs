@@ -18,18 +18,18 @@ const string DateTimeFormat = "yyyy-MM-dd HH:mm:ss";
 // Tokens are signed rather than stored, so they stay valid across a restart of the stand-in:
 // account, kind, expiry, a random part and the signature.
 var tokenKey = Encoding.UTF8.GetBytes((string)data["clientSecret"]!);
+string Sign(string body) => Convert.ToHexString(HMACSHA256.HashData(tokenKey, Encoding.UTF8.GetBytes(body)));
 string NewToken(string account, string kind, DateTime expires)
 {
     var body = $"{Convert.ToBase64String(Encoding.UTF8.GetBytes(account))}.{kind}.{expires.Ticks}.{Convert.ToHexString(RandomNumberGenerator.GetBytes(8))}";
-    return body + "." + Convert.ToHexString(HMACSHA256.HashData(tokenKey, Encoding.UTF8.GetBytes(body)));
+    return body + "." + Sign(body);
 }
 string? AccountOfToken(string token, string kind)
 {
     var parts = token.Split('.');
     if (parts.Length != 5 || parts[1] != kind || !long.TryParse(parts[2], out var ticks) || new DateTime(ticks) <= DateTime.Now)
         return null;
-    var signature = Convert.ToHexString(HMACSHA256.HashData(tokenKey, Encoding.UTF8.GetBytes(string.Join('.', parts[..4]))));
-    return signature == parts[4] ? Encoding.UTF8.GetString(Convert.FromBase64String(parts[0])) : null;
+    return Sign(string.Join('.', parts[..4])) == parts[4] ? Encoding.UTF8.GetString(Convert.FromBase64String(parts[0])) : null;
 }
 
 IResult TokenError(string description) => Results.Json(new { error = "invalid_grant", error_description = description }, statusCode: 400);
