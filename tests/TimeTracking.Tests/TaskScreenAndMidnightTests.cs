@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using Quartz;
 using TimeTracking.Components;
 using TimeTracking.Model;
+using TimeTracking.Model.DB;
 using TimeTracking.Services;
 
 namespace TimeTracking.Tests;
@@ -51,6 +52,27 @@ public class TaskScreenAndMidnightTests
         wiring.AppState.NotifyIsUserLoggedOut();
         await job.Execute(null!);
         Assert.Equal(2, WorkTimes().Length);
+    }
+
+    [Fact]
+    public async Task WorkBreakJob_StopsRunningTaskAtBreakStart_AndRestartsItAtBreakEnd()
+    {
+        using var wiring = new ProgramWiring();
+        var now = DateTime.Now;
+        var breakStart = now.Date.Add(new TimeSpan(now.Hour, now.Minute, now.Second)).AddMinutes(-2);
+        using (var db = new Context())
+        {
+            db.UserWorkBreaks.Add(new UserWorkBreak { UserId = 101, Day = 10, BreakStartTime = breakStart.ToString("HH:mm:ss"), TimeAmount = 60 });
+            db.WorkTime.Add(new WorkTime { UserId = 101, RevId = 9001, TaskId = 5001, StartDateTime = breakStart.AddMinutes(-1), StartTerminalId = "TERMINAL-01" });
+            db.SaveChanges();
+        }
+
+        await wiring.Get<WorkBreakService>().ProcessScheduledBreaksAsync();
+
+        var tasks = WorkTimes().Where(w => w.TaskId == 5001).ToArray();
+        Assert.Equal(2, tasks.Length);
+        Assert.Equal((breakStart, (int)FinishStatus.AutoFinishForBreak), (tasks[0].StopDateTime, tasks[0].FinishStatus));
+        Assert.Equal((breakStart.AddMinutes(1), (int)FinishStatus.InProgress), (tasks[1].StartDateTime, tasks[1].FinishStatus));
     }
 
     [Fact]
