@@ -57,13 +57,13 @@ public class AuthService : IAuthService
 
     public async Task<CardLogin> Login(LoginModel loginModel)
     {
-        ((ApiAuthenticationStateProvider)_authenticationStateProvider).MarkUserAsAuthenticated(loginModel.Email);
-
         using (var c = new Model.Context())
         {
             UserProfile userProfile = c.UserProfiles.AsNoTracking().FirstOrDefault(u => u.CardCode.Equals(loginModel.Email));   // Only for admin or for lead
             if (userProfile != null)
             {
+                ((ApiAuthenticationStateProvider)_authenticationStateProvider).MarkUserAsAuthenticated(loginModel.Email);
+
                 var cardLogin = new CardLogin()
                 {
                     CardCode = userProfile.CardCode,

@@ -15,6 +15,7 @@ namespace TimeTracking.Services {
         private readonly ILogger<MissingTaskMessageService> _logger;
         private readonly MessageWindowFactory _messageWindowFactory;
         private BrowserWindow? _guardWindow;
+        private bool _isOpening;
         public string CurrentTaskTitle { get; set; }
         public DateTime CurrentTaskStartDate { get; set; }
 
@@ -30,9 +31,9 @@ namespace TimeTracking.Services {
         /// </summary>
         public async void ShowMessage(WorkingTask task) {
             try {
-                // While a window is already open, further calls are ignored and the stored task
+                // While a window is open or opening, further calls are ignored and the stored task
                 // data stays unchanged.
-                if (_guardWindow == null && task != null) {
+                if (_guardWindow == null && !_isOpening && task != null) {
                     Startup.Window.Restore();
                     // Throws when startDate has no value; the catch below logs this, and no window
                     // opens.
@@ -40,7 +41,13 @@ namespace TimeTracking.Services {
                     CurrentTaskTitle = task.TaskNumberWithName;
 
                     _logger.LogInformation("SHOW MissingTaskMessage window");
-                    _guardWindow = await _messageWindowFactory.CreateWindowAsync("MissingTaskMessage");
+                    // Set until the window exists, so a second call meanwhile opens no second window.
+                    _isOpening = true;
+                    try {
+                        _guardWindow = await _messageWindowFactory.CreateWindowAsync("MissingTaskMessage");
+                    } finally {
+                        _isOpening = false;
+                    }
                 }
             } catch (Exception ex) {
                 _logger.LogError("Error on show MissingTaskMessage " + ex.Message, ex);

@@ -14,6 +14,7 @@ namespace TimeTracking.Services {
         private readonly ILogger<StartCountingConfirmationMessageService> _logger;
         private readonly MessageWindowFactory _messageWindowFactory;
         private BrowserWindow? _infoWindow;
+        private bool _isOpening;
         public string CurrentTaskTitle { get; set; }
         public string UserName { get; set; }
         public DateTime CurrentTaskStartDate { get; set; }
@@ -34,8 +35,9 @@ namespace TimeTracking.Services {
         /// </summary>
         public async Task<bool> ShowMessage(WorkingTask task) {
             try {
-                // A null task or an open window makes the call a no-op that still returns true.
-                if (_infoWindow == null && task != null) {
+                // A null task or a window open or opening makes the call a no-op that still
+                // returns true.
+                if (_infoWindow == null && !_isOpening && task != null) {
                     Startup.Window.Restore();
                   
                     // Throws when startDate has no value; the exception is logged and the window
@@ -47,7 +49,13 @@ namespace TimeTracking.Services {
                     UserName = _appStateService.UserLogin;
 
                     _logger.LogInformation("SHOW StartCountingConfirmationMessageService window");
-                    _infoWindow = await _messageWindowFactory.CreateWindowAsync("StartCountingConfirmationMessage");
+                    // Set until the window exists, so a second call meanwhile opens no second window.
+                    _isOpening = true;
+                    try {
+                        _infoWindow = await _messageWindowFactory.CreateWindowAsync("StartCountingConfirmationMessage");
+                    } finally {
+                        _isOpening = false;
+                    }
                 }
             } catch (Exception ex) {
                 _logger.LogError("Error on show StartCountingConfirmationMessageService " + ex.Message, ex);

@@ -57,7 +57,7 @@ namespace TimeTracking.Services
         private async Task StartPeriodicTaskFetchAsync()
         {
             int intervalMinutes = _configuration.GetValue<int>("DataSync:TaskFetchIntervalMinutes", 5);
-            var timer = new PeriodicTimer(TimeSpan.FromMinutes(intervalMinutes));
+            using var timer = new PeriodicTimer(TimeSpan.FromMinutes(intervalMinutes));
             int checkCount = 0;
 
             _logger.LogInformation($"TaskService periodic fetch started - interval: {intervalMinutes} minutes");
@@ -563,6 +563,7 @@ namespace TimeTracking.Services
                     if (localTasksMissingInApiPayload.Any())
                     {
                         db.Tasks.RemoveRange(localTasksMissingInApiPayload);
+                        removedKeysInSyncLoop.UnionWith(localTasksMissingInApiPayload.Select(t => (t.RevisionId, t.ResponsibilityUserId)));
                         removedMissingCoworkerCopies = localTasksMissingInApiPayload.Count;
                         _logger.LogInformation($"Removed {removedMissingCoworkerCopies} local coworker copies missing in API payload for synced revisions");
                     }
@@ -573,8 +574,8 @@ namespace TimeTracking.Services
                         .ToDictionary(g => g.Key, g => g.OrderByDescending(t => t.SystemUpdateAt).First());
 
                     // localTasks was read with AsNoTracking, so each Remove or Update here
-                    // attaches the entity. A key already removed in the main loop is skipped so it
-                    // is not handed to the context twice.
+                    // attaches the entity. A key already removed above is skipped so it is not
+                    // handed to the context twice, nor updated back from Deleted.
                     foreach (var localTask in localTasks)
                     {
                         var localKey = (localTask.RevisionId, localTask.ResponsibilityUserId);
@@ -820,10 +821,9 @@ namespace TimeTracking.Services
         {
             _logger.LogInformation("TaskService disposing...");
             // Cancelling makes WaitForNextTickAsync throw OperationCanceledException, which ends
-            // the loop. The wait that follows is capped at 5 seconds.
+            // the loop. The wait that follows is capped at 5 seconds, and the token and lock are
+            // disposed only after it.
             _cts.Cancel();
-            _cts.Dispose();
-            _cleanupLock.Dispose();
 
             try
             {
@@ -833,6 +833,9 @@ namespace TimeTracking.Services
             {
                 _logger.LogWarning(ex, "Error waiting for background task to complete");
             }
+
+            _cts.Dispose();
+            _cleanupLock.Dispose();
 
             _logger.LogInformation("TaskService disposed");
         }

@@ -199,7 +199,7 @@ namespace TimeTracking.Services
 
                 _logger.LogInformation("🔄 Starting user call GetUsers");
                 var userDtoList = await _rennetiaApiWrapper.GetUsers().ConfigureAwait(false);
-                _logger.LogInformation("🔄 Starting user , receive {Count} users", userDtoList.Count);
+                _logger.LogInformation("🔄 Starting user , receive {Count} users", userDtoList?.Count);
 
                 if (userDtoList != null && userDtoList.Count > 0)
                 {
@@ -271,10 +271,12 @@ namespace TimeTracking.Services
                             dbUser.LastName = user.LastName;
                             dbUser.GroupName = user.GroupName;
                             dbUser.CardCode = user.CardCode;
+                            dbUser.WorkplaceId = user.WorkplaceId;
+                            dbUser.DepartmentIds = user.DepartmentIds;
 
-                            // The avatar is reset only when a local URI exists and differs,
-                            // ignoring case. A local URI that is null is not replaced here.
-                            if (dbUser.AvatarUri?.Equals(user.AvatarUri, StringComparison.InvariantCultureIgnoreCase) == false)
+                            // The avatar is reset when the URI differs, ignoring case, a missing
+                            // local URI included.
+                            if (!string.Equals(dbUser.AvatarUri, user.AvatarUri, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 _logger.LogInformation("🖼️ Avatar URI changed for {Name}", dbUser.FullName);
                                 // Clearing AvatarPath forces the download check below to fetch the
@@ -360,10 +362,11 @@ namespace TimeTracking.Services
                         // ========================================
                         // 🆕 SYNC WORK BREAKS FROM API
                         // ========================================
-                        if (userDto.workBreaks != null && userDto.workBreaks.Any())
+                        // An empty break set removes the user's stored breaks.
+                        if (userDto.workBreaks != null)
                         {
                             // Break changes are staged on the same context and saved with the
-                            // users. The returned count covers additions and updates only.
+                            // users. The returned count covers additions, updates and deletions.
                             var syncedCount = await SyncUserWorkBreaksAsync(
                                 dbContext,
                                 userDto.id,
@@ -379,7 +382,7 @@ namespace TimeTracking.Services
                     }
 
                     // Nothing is written unless a user was added or updated, an avatar was
-                    // repaired, or breaks were added or updated.
+                    // repaired, or breaks were added, updated or removed.
                     if (wasChange)
                     {
                         int affectedRows = await dbContext.SaveChangesAsync().ConfigureAwait(false);
@@ -550,8 +553,8 @@ namespace TimeTracking.Services
                         deletedCount);
                 }
 
-                // Deletions are logged but not included in the returned count.
-                return addedCount + updatedCount;
+                // Deletions count too, so a run that only removes breaks is still saved.
+                return addedCount + updatedCount + deletedCount;
             }
             catch (Exception ex)
             {

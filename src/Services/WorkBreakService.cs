@@ -70,7 +70,7 @@ public class WorkBreakService : IDisposable
 
   private async Task StartMonitoringAsync()
   {
-    var timer = new PeriodicTimer(TimeSpan.FromSeconds(CheckIntervalSeconds));
+    using var timer = new PeriodicTimer(TimeSpan.FromSeconds(CheckIntervalSeconds));
 
     try
     {
@@ -184,7 +184,7 @@ public class WorkBreakService : IDisposable
 
           // TimeAmount is in seconds, so dividing by 60 gives minutes: 1800 s from 12:00 gives an
           // end of 12:30. TimeOnly.AddMinutes wraps past midnight, so a break from 23:50 lasting
-          // 1200 s ends at 00:10 and both comparisons below fail for it.
+          // 1200 s ends at 00:10; such a break is skipped below, as in the past-day repair.
           var breakEndTime = breakStartTime.AddMinutes(userBreak.TimeAmount!.Value / 60.0);
           var breakStartDT = today.ToDateTime(breakStartTime);
           var breakEndDT = today.ToDateTime(breakEndTime);
@@ -220,8 +220,9 @@ public class WorkBreakService : IDisposable
     // closing and restarting happen on the first tick at or past the end.
     var isBreakTime = currentTime >= breakStartTime && currentTime < breakEndTime;
     // This stays true for the rest of the day, so HandleBreakEndAsync runs on every tick after the
-    // break; it relies on its existence checks to avoid duplicate break and restart entries.
-    var isAfterBreak = currentTime >= breakEndTime;
+    // break; it relies on its existence checks to avoid duplicate break and restart entries. A
+    // break that wraps past midnight ends before it starts and is never after.
+    var isAfterBreak = currentTime >= breakEndTime && breakEndTime > breakStartTime;
 
     if (isBreakTime)
       _logger.LogTrace("⏰ User {UserId}: IN break period {Start:HH:mm}-{End:HH:mm} → HandleBreakStart", userId, breakStartTime, breakEndTime);
@@ -1135,19 +1136,19 @@ public class WorkBreakService : IDisposable
     _logger.LogInformation("WorkBreakService disposing...");
 
     _cts.Cancel();
-    _cts.Dispose();
-    _processLock.Dispose();
 
     try
     {
       // Waits at most 5 s for the monitoring loop; the cancellation above ends a pending tick
-      // wait, but a tick already running keeps going and may touch the disposed semaphore when it
-      // releases.
+      // wait, and a tick already running finishes before the token and semaphore are disposed.
       _backgroundTask?.Wait(TimeSpan.FromSeconds(5));
     }
     catch
     {
     }
+
+    _cts.Dispose();
+    _processLock.Dispose();
 
     _logger.LogInformation("WorkBreakService disposed");
   }

@@ -259,9 +259,9 @@ namespace TimeTracking.Services
                             // Set IsStopSync = true ONLY if sync successful
                             ApplyServerIds(new List<WorkTime> { wt }, result.Items);
                             wt.IsStopSync = true;
-                            // This uses local time, while the other success paths use UtcNow. The
-                            // reverse sync's dateFrom reads this field as UTC.
-                            wt.LastSyncDateTime = DateTime.Now;
+                            // UTC like the other success paths; the reverse sync's dateFrom reads
+                            // this field as UTC.
+                            wt.LastSyncDateTime = DateTime.UtcNow;
                             syncedStopsCount++;
                             _logger.LogDebug($"✅ Synced STOP for WorkTime ID: {wt.Id}");
                         }
@@ -698,22 +698,24 @@ namespace TimeTracking.Services
 
             // Cancelling makes WaitForNextTickAsync throw, which ends the loop in StartAsync.
             _cts.Cancel();
-            _cts.Dispose();
-
-            _syncLock?.Dispose();
-            _cleanupLock?.Dispose();
-            _dbWriteLock?.Dispose();
 
             // Wait for background task to complete
             try
             {
-                // Waits at most 5 seconds. A sync still running past that is left behind.
+                // Waits at most 5 seconds, before the token and locks are disposed. A sync still
+                // running past that is left behind.
                 _backgroundTask?.Wait(TimeSpan.FromSeconds(5));
             }
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Error waiting for background task to complete");
             }
+
+            _cts.Dispose();
+
+            _syncLock?.Dispose();
+            _cleanupLock?.Dispose();
+            _dbWriteLock?.Dispose();
 
             _logger.LogInformation("WorkingTimeService disposed");
         }
@@ -963,9 +965,9 @@ namespace TimeTracking.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error in StopTaskAsync");
-                // Errors are logged and swallowed, so callers such as the synchronous StopTask
-                // never see a failed stop.
-                return;
+                // Errors are logged and rethrown, so callers such as the synchronous StopTask see
+                // a failed stop.
+                throw;
             }
             finally
             {
@@ -1132,7 +1134,7 @@ namespace TimeTracking.Services
                 // Every applied change also sets IsStartSync, so the start query will not send a
                 // row back to the server that was just aligned with it.
                 local.IsStartSync = true;
-                local.LastSyncDateTime = DateTime.Now;
+                local.LastSyncDateTime = DateTime.UtcNow;
             }
 
             return changed;
@@ -1159,9 +1161,8 @@ namespace TimeTracking.Services
 
                 if (latestLocalActivityUtc.HasValue)
                 {
-                    // LastSyncDateTime is written with both UtcNow and Now in this class, so this
-                    // conversion assumes UTC. A local value converted here is shifted by the zone
-                    // offset.
+                    // LastSyncDateTime is written with UtcNow in this class, so it is converted to
+                    // local time here.
                     var localLatestActivityDate = latestLocalActivityUtc.Value.ToLocalTime();
                     // The one-hour step back keeps an activity just after midnight inside the
                     // previous day. For example, a sync at 00:30 on the 5th gives dateFrom on the
@@ -1439,7 +1440,6 @@ namespace TimeTracking.Services
                     if (anyChanges)
                     {
                         await db.SaveChangesAsync();
-                        _appStateService.NotifyOnWorkTimeCountingChangedOnBackend();
                         _logger.LogInformation("✅ Reverse sync completed - changes applied");
                     }
                     else
@@ -1448,8 +1448,10 @@ namespace TimeTracking.Services
                     }
 
                     // Commit runs even when nothing changed, so the transaction is always closed
-                    // before the write lock is released.
+                    // before the write lock is released. Listeners hear of changes once committed.
                     dbTransaction.Commit();
+                    if (anyChanges)
+                        _appStateService.NotifyOnWorkTimeCountingChangedOnBackend();
                 }
                 catch (Exception ex)
                 {

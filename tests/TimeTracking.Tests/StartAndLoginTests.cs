@@ -27,6 +27,7 @@ public class StartAndLoginTests
 
         Assert.Null(await auth.Login(new LoginModel { Email = "FFFFFFFF" }));
         Assert.Null(wiring.AppState.User);
+        Assert.False(wiring.AppState.IsUserLogin);
 
         var result = await auth.Login(new LoginModel { Email = "04A1B2C3D4" });
 

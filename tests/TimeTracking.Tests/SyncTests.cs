@@ -80,6 +80,16 @@ public class SyncTests
         var workBreak = Assert.Single(check.UserWorkBreaks);
         Assert.Equal((101, 10, "12:00", 900), (workBreak.UserId, workBreak.Day!.Value, workBreak.BreakStartTime, workBreak.TimeAmount!.Value));
         Assert.Single(wiring.AppState.AllUsersBreaksCache[101]);
+
+        // The next sync changes the workplace, departments and avatar and removes every break.
+        wiring.Api.OnJson("api/users/fetch", """[{"id":101,"firstName":"Jan","lastName":"Nowak","cardCode":"04A1","workplaceId":9,"departments":[{"id":5,"name":"S"}],"avatar":"http://localhost:1/jan.png","workBreaks":{}}]""");
+        Assert.True(await wiring.Get<UserProfileService>().GetUsersFromServer());
+
+        using var next = new Context();
+        var user = next.UserProfiles.Single(u => u.UserId == 101);
+        Assert.Equal((9, "5", "http://localhost:1/jan.png"), (user.WorkplaceId, user.DepartmentIds, user.AvatarUri));
+        Assert.Empty(next.UserWorkBreaks);
+        Assert.False(wiring.AppState.AllUsersBreaksCache.ContainsKey(101));
     }
 
     [Fact]
@@ -105,6 +115,12 @@ public class SyncTests
         Assert.Equal(new[] { (1, 101), (1, 102), (3, 101) }, rows.Select(t => (t.RevisionId, t.ResponsibilityUserId)).OrderBy(t => t));
         Assert.All(rows.Where(t => t.RevisionId == 1), t => Assert.Equal("Montaż ramy", t.TaskName));
         Assert.Equal("Zakończone", rows.Single(t => t.RevisionId == 3).Status);
+
+        // A newer revision 1 without its coworker removes the coworker's copy.
+        tasks = "[" + TaskJson(1, 101, "At work", "2026-12-03 08:00:00", "Montaż ramy") + "]";
+        await taskService.GetTasksAsync();
+        using var last = new Context();
+        Assert.Equal(new[] { 101 }, last.Tasks.Where(t => t.RevisionId == 1).Select(t => t.ResponsibilityUserId).ToArray());
     }
 
     [Fact]
@@ -113,6 +129,8 @@ public class SyncTests
         using var wiring = WiringWithToken();
         var today = DateTime.Today;
         var gone = AddWorkTime(101, 9001, DateTime.Now.AddMinutes(-1), isStartSync: true, serverId: 77);
+        int? statusSeenByListener = null;
+        wiring.AppState.OnWorkTimeCountingChangedOnBackend += () => { using var read = new Context(); statusSeenByListener = read.WorkTime.Single(w => w.Id == gone.Id).FinishStatus; };
         wiring.Api.OnJson("api/working_time/fetch", $$$"""[{"id":88,"userId":101,"revisionId":9002,"finished":true,"status":0,"timeAmount":0,"startDate":{"dateTime":"{{{today:yyyy-MM-dd}}} 00:10:00"},"stopDate":{"dateTime":"{{{today:yyyy-MM-dd}}} 00:55:00"}}]""");
 
         await wiring.Get<WorkingTimeService>().BackgroudTimeSynchronizerAsync();
@@ -121,5 +139,6 @@ public class SyncTests
         var imported = db.WorkTime.Single(w => w.ServerId == 88);
         Assert.Equal(("API_IMPORT", (int)FinishStatus.FinishByUser, 2700, true), (imported.StartTerminalId, imported.FinishStatus, imported.TimeAmount, imported.IsStopSync));
         Assert.Equal(69, db.WorkTime.Single(w => w.Id == gone.Id).FinishStatus);
+        Assert.Equal(69, statusSeenByListener);
     }
 }

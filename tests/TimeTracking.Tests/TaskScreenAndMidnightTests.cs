@@ -64,6 +64,9 @@ public class TaskScreenAndMidnightTests
         {
             db.UserWorkBreaks.Add(new UserWorkBreak { UserId = 101, Day = 10, BreakStartTime = breakStart.ToString("HH:mm:ss"), TimeAmount = 60 });
             db.WorkTime.Add(new WorkTime { UserId = 101, RevId = 9001, TaskId = 5001, StartDateTime = breakStart.AddMinutes(-1), StartTerminalId = "TERMINAL-01" });
+            // A break that starts in a minute and wraps past midnight to end half an hour ago.
+            db.UserWorkBreaks.Add(new UserWorkBreak { UserId = 102, Day = 10, BreakStartTime = now.AddMinutes(1).ToString("HH:mm:ss"), TimeAmount = (24 * 60 - 31) * 60 });
+            db.WorkTime.Add(new WorkTime { UserId = 102, RevId = 9002, TaskId = 5002, StartDateTime = breakStart.AddMinutes(-1), StartTerminalId = "TERMINAL-01" });
             db.SaveChanges();
         }
 
@@ -73,6 +76,7 @@ public class TaskScreenAndMidnightTests
         Assert.Equal(2, tasks.Length);
         Assert.Equal((breakStart, (int)FinishStatus.AutoFinishForBreak), (tasks[0].StopDateTime, tasks[0].FinishStatus));
         Assert.Equal((breakStart.AddMinutes(1), (int)FinishStatus.InProgress), (tasks[1].StartDateTime, tasks[1].FinishStatus));
+        Assert.Equal((int)FinishStatus.InProgress, Assert.Single(WorkTimes(), w => w.UserId == 102).FinishStatus);
     }
 
     [Fact]
