@@ -336,8 +336,11 @@ namespace TimeTracking.Components
         /// </summary>
         private async Task StartIdleChecker()
         {
-            // Cancels any earlier checker so that only one loop polls at a time.
+            // Cancels any earlier checker so that only one loop polls at a time, and disposes its
+            // token source and timer.
             _idleCheckCts?.Cancel();
+            _idleCheckCts?.Dispose();
+            _idleCheckTimer?.Dispose();
             _idleCheckCts = new CancellationTokenSource();
             _idleCheckTimer = new PeriodicTimer(TimeSpan.FromMilliseconds(500));
             try
@@ -401,8 +404,10 @@ namespace TimeTracking.Components
         private async Task StartLogoutTimer()
         {
             // Cancelling the previous source ends any earlier countdown loop, so two loops never
-            // decrement the shared counter together.
+            // decrement the shared counter together. Its token source and timer are disposed.
             _logoutCts?.Cancel();
+            _logoutCts?.Dispose();
+            _logoutTimer?.Dispose();
             _logoutCts = new CancellationTokenSource();
             _logoutTimer = new PeriodicTimer(TimeSpan.FromSeconds(1));
             try
@@ -575,7 +580,7 @@ namespace TimeTracking.Components
             // Every running task is cleared so that only one runs at a time. currentAmout keeps
             // the elapsed seconds of the last one cleared and is passed to the service with the
             // new task.
-            var tasksWithRunningState = taskList.Where(t => t.IsRunning);
+            var tasksWithRunningState = taskList.Where(t => t.IsRunning).ToList();
             foreach (var task in tasksWithRunningState)
             {
                 task.IsRunning = false;
@@ -592,9 +597,11 @@ namespace TimeTracking.Components
             {
                 // User is in break - don't start task
                 Console.WriteLine($"❌ Cannot start task: {ex.Message}");
-                // Only the started task's flag is set back; tasks cleared in the loop above stay
-                // not running.
+                // The started task's flag is set back, and tasks cleared in the loop above run on.
                 started.IsRunning = false;  // Revert the running state
+                foreach (var task in tasksWithRunningState.Where(t => t != started))
+                    task.IsRunning = true;
+                runningTask = tasksWithRunningState.FirstOrDefault(t => t != started) ?? runningTask;
 
                 // Show error to user
                 showAllertMsg = true;
@@ -603,6 +610,10 @@ namespace TimeTracking.Components
                 showAllertMsg = false;
                 await InvokeAsync(() => { StateHasChanged(); });
 
+                // The list's idle checker, cancelled above, starts again so the idle logout still
+                // comes.
+                if (!hasOneTask)
+                    _ = StartIdleChecker();
                 return;  // Exit without doing anything else
             }
            

@@ -65,6 +65,7 @@ namespace TimeTracking.Pages
         private string syncMessage = "";
         private string lastSyncActionMessage = "";
         private bool isResetting = false;
+        private int resetCount;
         /// <summary>
         /// While this is true, card reads are ignored, both action buttons are disabled and the
         /// sync overlay is shown. Only RefreshData sets and clears it.
@@ -416,9 +417,11 @@ namespace TimeTracking.Pages
                 Logger.LogError("❌ CardReader error: {ErrorMessage}", errorMessage);
                 StateHasChanged();
 
-                // Ukryj błąd po 5 sekundach
+                // Ukryj błąd po 5 sekundach; a newer message shown meanwhile stays on screen.
+                var shownError = Error;
                 await Task.Delay(5000);
-                ShowErrors = false;
+                if (Error == shownError)
+                    ShowErrors = false;
                 StateHasChanged();
             });
         }
@@ -443,6 +446,7 @@ namespace TimeTracking.Pages
             if (isResetting) return; // Prevent multiple simultaneous resets
 
             isResetting = true;
+            var reset = ++resetCount;
             ShowErrors = false;
             // Clears any partly read card so a stale UID is not reused after the reset.
             loginModel.Email = "";
@@ -476,8 +480,8 @@ namespace TimeTracking.Pages
             await Task.Delay(5000);
             // Covers a reader that never raises OnReset. Without this, both buttons would stay
             // disabled for good. If the event arrived in time, the flag is already false and
-            // nothing happens here.
-            if (isResetting)
+            // nothing happens here, nor when a later reset has begun since.
+            if (isResetting && reset == resetCount)
             {
                 Logger.LogWarning("⚠️ OnReset event nie został wywołany w ciągu 5 sekund");
                 isResetting = false;

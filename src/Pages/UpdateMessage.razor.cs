@@ -8,7 +8,7 @@ namespace TimeTracking.Pages
 {
     // Typ náš komponent a nastavíme jí URL cestu
     [Route("/UpdateMessage")]
-    public class UpdateMessage : ComponentBase
+    public class UpdateMessage : ComponentBase, IDisposable
     {
         // Injekce služby
         [Inject]
@@ -118,6 +118,9 @@ namespace TimeTracking.Pages
         private string currentVersion { get; set; }
         private string newVersion { get; set; }
         private int percent { get; set; }
+        private bool updateStarted;
+        private Action<UpdateInfo> onUpdateDownloaded;
+        private Action<ProgressInfo> onDownloadProgress;
         protected override void OnInitialized()
         {
             UpdateButtonEnable = false;
@@ -127,7 +130,8 @@ namespace TimeTracking.Pages
             // both version strings are equal. This flag picks which of the two layouts is
             // rendered.
             IsCurrentVertionIsUpToDate = string.IsNullOrEmpty(newVersion) || currentVersion == newVersion;
-            Electron.AutoUpdater.OnUpdateDownloaded += async info =>
+            // The handlers are kept so Dispose can unsubscribe them when the page closes.
+            Electron.AutoUpdater.OnUpdateDownloaded += onUpdateDownloaded = async info =>
             {
                 await InvokeAsync(async () =>
                 {
@@ -139,7 +143,7 @@ namespace TimeTracking.Pages
                     RunUpdate();
                 });
             };
-            Electron.AutoUpdater.OnDownloadProgress += async info =>
+            Electron.AutoUpdater.OnDownloadProgress += onDownloadProgress = async info =>
             {
                 await InvokeAsync(() =>
                 {
@@ -153,7 +157,7 @@ namespace TimeTracking.Pages
                         StateHasChanged();
                     }
                     // A progress value of exactly 100 starts the install directly, without waiting
-                    // for the downloaded event. That event also calls RunUpdate.
+                    // for the downloaded event. That event also calls RunUpdate, which runs once.
                     if (percent == 100)
                     {
                         RunUpdate();
@@ -190,6 +194,10 @@ namespace TimeTracking.Pages
         /// </summary>
         private async Task RunUpdate(bool wait = false)
         {
+            // Later progress and downloaded events find the install already started.
+            if (updateStarted)
+                return;
+            updateStarted = true;
             // InvokeAsync is needed because callers may run off the renderer's synchronization
             // context, such as the Task.Run above.
             await InvokeAsync(() =>
@@ -199,6 +207,12 @@ namespace TimeTracking.Pages
             if (wait)
                 await Task.Delay(5000);
             await updateProvider.PrepareAndUpdateAsync();
+        }
+
+        public void Dispose()
+        {
+            Electron.AutoUpdater.OnUpdateDownloaded -= onUpdateDownloaded;
+            Electron.AutoUpdater.OnDownloadProgress -= onDownloadProgress;
         }
     }
 }

@@ -81,12 +81,12 @@ namespace TimeTracking.Components.Subcomponents
             base.OnParametersSet();
 
             // Parameters can flip IsRunning from outside; cancelling here stops the loop, and a
-            // running task with no token source starts one.
+            // running task with no live token source starts one.
             if (task?.IsRunning == false && _cts != null)
             {
                 _cts.Cancel();
             }
-            else if (task?.IsRunning == true && _cts == null)
+            else if (task?.IsRunning == true && (_cts == null || _cts.IsCancellationRequested))
             {
                 _timerTask = StartUpdateTimer();
             }
@@ -94,9 +94,11 @@ namespace TimeTracking.Components.Subcomponents
 
         private async Task StartUpdateTimer()
         {
-            // Cancels any earlier loop before replacing the token source, so two loops do not tick
-            // the same component.
+            // Cancels any earlier loop and disposes its token source and timer before replacing
+            // them, so two loops do not tick the same component.
             _cts?.Cancel();
+            _cts?.Dispose();
+            _timer?.Dispose();
             _cts = new CancellationTokenSource();
             _timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
 
