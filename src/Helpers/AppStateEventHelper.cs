@@ -91,11 +91,11 @@ namespace TimeTracking.Helpers
 
             // Jeśli podano userId, sprawdź czy mamy cache dla tego użytkownika
             List<Model.DB.UserWorkBreak>? breaksToCheck = null;
-            // An explicit userId with no entry in the all-users cache falls back to
-            // CachedWorkBreaks, which may belong to another user.
-            if (userId.HasValue && AllUsersBreaksCache.TryGetValue(userId.Value, out var cachedBreaks))
+            // An explicit userId with no entry in the all-users cache has no breaks; only a call
+            // without userId uses CachedWorkBreaks.
+            if (userId.HasValue)
             {
-                breaksToCheck = cachedBreaks;
+                AllUsersBreaksCache.TryGetValue(userId.Value, out breaksToCheck);
             }
             else
             {

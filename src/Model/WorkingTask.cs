@@ -207,13 +207,11 @@ namespace TimeTracking.Model
 
         public void StopTimeCounting()
         {
-            // Adds the running time before IsRunning is set; the setter then finds no start date,
-            // so nothing is added twice.
+            // Adds the running time and clears the start before IsRunning is set; the setter then
+            // finds no start date, so nothing is added twice.
             TotalTimeAmount += CurrentTimeAmount;
-            IsRunning = false;
-            // Already cleared by the setter when the task was running; this also clears it if
-            // IsRunning was already false.
             startDate = null;
+            IsRunning = false;
         }
     }
 }

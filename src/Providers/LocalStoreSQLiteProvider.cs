@@ -61,8 +61,10 @@ namespace TimeTracking.Providers
                     // Each read uses a short-lived context, so entities are loaded without
                     // tracking. Only the first stored login is used, which matches SetLoginResult
                     // keeping one row.
-                    LoginResult loginResultQRRecv = await db.LoginResults.AsNoTracking().FirstOrDefaultAsync();
-                    _loginResult = loginResultQRRecv;
+                    // Read and cached under the login lock, so a login set meanwhile is not
+                    // overwritten with an older row.
+                    lock (_loginLock)
+                        _loginResult = db.LoginResults.AsNoTracking().FirstOrDefault();
                     List<UserProfile> userProfiles = await db.UserProfiles.AsNoTracking().ToListAsync().ConfigureAwait(false);
                     _userProfiles = userProfiles;
                     List<WorkingTaskBase> workingTasks = await db.Tasks.AsNoTracking().ToListAsync().ConfigureAwait(false);

@@ -480,10 +480,7 @@ namespace TimeTracking.Providers
 
             // CancellationTokenSource stoppen
             _cts.Cancel();
-            _cts.Dispose();
-
-            // Semaphore disposen
-            _updateLock.Dispose();
+            _appStateService.OnAllStoppedAndSyncToAppUpdate -= _appStateService_OnAllStoppedAndSyncToAppUpdate;
 
             // Wartet auf PeriodicUpdateCheck
             try
@@ -494,6 +491,11 @@ namespace TimeTracking.Providers
             {
                 _logger.LogWarning(ex, "Error waiting for update check task to complete");
             }
+
+            _cts.Dispose();
+
+            // Semaphore disposen, after the check has released it
+            _updateLock.Dispose();
 
             _logger.LogInformation("UpdateProvider disposed");
         }

@@ -52,6 +52,11 @@ public class TaskScreenAndMidnightTests
         wiring.AppState.NotifyIsUserLoggedOut();
         await job.Execute(null!);
         Assert.Equal(2, WorkTimes().Length);
+
+        // The midnight switch stops the listed running task's counting, which counts it once.
+        var listed = new WorkingTask(new WorkingTaskBase(), DateTime.Now.AddMinutes(-10));
+        listed.StopTimeCounting();
+        Assert.Equal(10, Math.Round(listed.TotalTimeAmount.TotalMinutes));
     }
 
     [Fact]
@@ -77,6 +82,11 @@ public class TaskScreenAndMidnightTests
         Assert.Equal((breakStart, (int)FinishStatus.AutoFinishForBreak), (tasks[0].StopDateTime, tasks[0].FinishStatus));
         Assert.Equal((breakStart.AddMinutes(1), (int)FinishStatus.InProgress), (tasks[1].StartDateTime, tasks[1].FinishStatus));
         Assert.Equal((int)FinishStatus.InProgress, Assert.Single(WorkTimes(), w => w.UserId == 102).FinishStatus);
+
+        // The break screen's check: a user with no cached breaks is not taken for the one logged in.
+        wiring.AppState.UpdateAllUsersBreaksCache(new() { [101] = new() { new UserWorkBreak { UserId = 101, Day = 10, BreakStartTime = breakStart.ToString("HH:mm:ss"), TimeAmount = 600 } } });
+        wiring.AppState.LoadUserBreaksFromCache(101);
+        Assert.Equal((true, false), (wiring.AppState.IsUserInBreakNow(101).IsInBreak, wiring.AppState.IsUserInBreakNow(102).IsInBreak));
     }
 
     [Fact]
@@ -97,13 +107,42 @@ public class TaskScreenAndMidnightTests
         Assert.Equal(FinishStatus.FinishByUser, (FinishStatus)Assert.Single(WorkTimes()).FinishStatus);
     }
 
-    private static async Task RenderTaskScreen(ProgramWiring wiring, TimeSpan? keepOpen = null)
+    [Fact]
+    public async Task TaskList_StartRefusedForABreakOnlyTheDatabaseKnows_StillLogsOutWhenIdle()
+    {
+        using var wiring = await LoggedInWithOneTask(new() { ["AutoLogout:IdleTimeoutSeconds"] = "1", ["AutoLogout:CountdownSeconds"] = "1" });
+        using (var db = new Context())
+        {
+            db.Tasks.Add(new WorkingTaskBase { TaskId = 5002, RevisionId = 9002, ResponsibilityUserId = 101, TaskName = "Spawanie", TaskNumber = "Z-5002", Status = "At work", SystemUpdateAt = DateTime.Now });
+            db.UserWorkBreaks.Add(new UserWorkBreak { UserId = 101, Day = 10, BreakStartTime = DateTime.Now.AddSeconds(-30).ToString("HH:mm:ss"), TimeAmount = 120 });
+            db.SaveChanges();
+        }
+
+        await RenderTaskScreen(wiring, TimeSpan.FromSeconds(4), startTaskId: 5001);
+
+        Assert.Empty(WorkTimes());
+        Assert.False(wiring.AppState.IsUserLogin);
+    }
+
+    private static async Task RenderTaskScreen(ProgramWiring wiring, TimeSpan? keepOpen = null, int? startTaskId = null)
     {
         using var scope = wiring.Services.CreateScope();
         var provider = new ScreenServices(scope.ServiceProvider);
         await using var renderer = new HtmlRenderer(provider, provider.GetRequiredService<ILoggerFactory>());
-        await renderer.Dispatcher.InvokeAsync(() => renderer.RenderComponentAsync<TasksComponnet>());
+        await renderer.Dispatcher.InvokeAsync(() => renderer.RenderComponentAsync<TaskScreen>());
+        if (startTaskId != null)
+            await renderer.Dispatcher.InvokeAsync(() => TaskScreen.Last!.Start(startTaskId.Value));
         await Task.Delay(keepOpen ?? TimeSpan.Zero);
+    }
+
+    /// <summary>The task screen, with its task list's START press open to a test.</summary>
+    private sealed class TaskScreen : TasksComponnet
+    {
+        public static TaskScreen? Last;
+
+        public TaskScreen() => Last = this;
+
+        public Task Start(int taskId) => StartTaskProcedure(taskId);
     }
 
     /// <summary>
