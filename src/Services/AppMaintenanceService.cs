@@ -72,7 +72,7 @@ public class AppMaintenanceService : IDisposable
 
     private async Task StartMaintenanceMonitorAsync()
     {
-        var timer = new PeriodicTimer(TimeSpan.FromMinutes(30)); // Kontrola každých 30 minut
+        using var timer = new PeriodicTimer(TimeSpan.FromMinutes(30)); // Kontrola každých 30 minut
 
         try
         {
@@ -192,7 +192,6 @@ public class AppMaintenanceService : IDisposable
     {
         _logger.LogInformation("AppMaintenanceService disposing...");
         _cts.Cancel();
-        _cts.Dispose();
 
         try
         {
@@ -202,6 +201,8 @@ public class AppMaintenanceService : IDisposable
         {
             _logger.LogWarning(ex, "Error waiting for maintenance task");
         }
+
+        _cts.Dispose();
 
         _logger.LogInformation("AppMaintenanceService disposed");
     }

@@ -119,7 +119,7 @@ namespace TimeTracking.Services
         {
             var intervalMinutes = _config.GetValue<int>("DataSync:UserProfileFetchIntervalMinutes", 30);
             // The interval is read once, so a changed setting only takes effect on restart.
-            var timer = new PeriodicTimer(TimeSpan.FromMinutes(intervalMinutes));
+            using var timer = new PeriodicTimer(TimeSpan.FromMinutes(intervalMinutes));
             int syncCount = 0;
 
             _logger.LogInformation("User sync service started - interval: {Interval} minutes", intervalMinutes);
@@ -878,7 +878,6 @@ namespace TimeTracking.Services
             _logger.LogInformation("UserProfileService disposing...");
             
             _cts.Cancel();
-            _cts.Dispose();
 
             try
             {
@@ -888,6 +887,8 @@ namespace TimeTracking.Services
             {
                 _logger.LogWarning(ex, "Error waiting for user sync task to complete");
             }
+
+            _cts.Dispose();
 
             _logger.LogInformation("UserProfileService disposed");
         }

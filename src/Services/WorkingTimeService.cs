@@ -70,7 +70,7 @@ namespace TimeTracking.Services
 
         public async Task StartAsync(TimeSpan interval)
         {
-            var timer = new PeriodicTimer(interval);
+            using var timer = new PeriodicTimer(interval);
             int iterationCount = 0;
 
             try
