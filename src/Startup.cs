@@ -71,8 +71,8 @@ namespace TimeTracking
 
             services.AddSingleton<ISchedulerFactory, StdSchedulerFactory>();
             services.AddSingleton<IJobFactory, SingletonJobFactory>();
-            services.AddSingleton<MidnigthWorkTimeSchitchService>();
-            services.AddSingleton(new JobSchedule(typeof(MidnigthWorkTimeSchitchService), "0 0 0 * * ?"));
+            services.AddSingleton<MidnightWorkTimeSwitchService>();
+            services.AddSingleton(new JobSchedule(typeof(MidnightWorkTimeSwitchService), "0 0 0 * * ?"));
             services.AddHostedService<QuartzHostedService>();
         }
 

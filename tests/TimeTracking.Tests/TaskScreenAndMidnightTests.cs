@@ -35,7 +35,7 @@ public class TaskScreenAndMidnightTests
     public async Task MidnightJob_SwitchesLoggedInUsersRunningTaskOverMidnight()
     {
         using var wiring = await LoggedInWithOneTask();
-        var job = (IJob)wiring.Get<MidnigthWorkTimeSchitchService>();
+        var job = (IJob)wiring.Get<MidnightWorkTimeSwitchService>();
         using (var db = new Context())
         {
             db.WorkTime.Add(new WorkTime { UserId = 101, RevId = 9001, TaskId = 5001, StartDateTime = DateTime.Today.AddHours(-2), StartTerminalId = "TERMINAL-01" });
@@ -136,7 +136,7 @@ public class TaskScreenAndMidnightTests
     }
 
     /// <summary>The task screen, with its task list's START press open to a test.</summary>
-    private sealed class TaskScreen : TasksComponnet
+    private sealed class TaskScreen : TasksComponent
     {
         public static TaskScreen? Last;
 

@@ -9,9 +9,9 @@ namespace TimeTracking.Services {
     /// Quartz will not run two instances of this job at the same time.
     /// </summary>
     [DisallowConcurrentExecution]
-    public class MidnigthWorkTimeSchitchService : IJob {
+    public class MidnightWorkTimeSwitchService : IJob {
         private readonly AppStateEventHelper _appStateService;
-        private readonly ILogger<MidnigthWorkTimeSchitchService> _logger;
+        private readonly ILogger<MidnightWorkTimeSwitchService> _logger;
         private readonly TaskService _taskService;
         private readonly WorkingTimeService _workingTimeService;
          
@@ -19,12 +19,12 @@ namespace TimeTracking.Services {
         public DateTime CurrentTaskStartDate { get; set; }
         public bool IsDelegation { get; set; }
 
-        public MidnigthWorkTimeSchitchService(AppStateEventHelper appStateService, ILogger<MidnigthWorkTimeSchitchService> logger, 
+        public MidnightWorkTimeSwitchService(AppStateEventHelper appStateService, ILogger<MidnightWorkTimeSwitchService> logger, 
             TaskService taskService, WorkingTimeService workingTimeService) {
             _appStateService = appStateService;
             _logger = logger;
               _taskService = taskService;
-            _logger.LogInformation("MidnigthWorkTimeSchitchService config");
+            _logger.LogInformation("MidnightWorkTimeSwitchService config");
 
             _workingTimeService = workingTimeService;
         }
@@ -35,14 +35,14 @@ namespace TimeTracking.Services {
         /// </summary>
         Task IJob.Execute(IJobExecutionContext context) {
             _logger.LogInformation("Run ContractorExporter JOB");
-            return GuardMidnigthWorkingTime();
+            return GuardMidnightWorkingTime();
         }
 
         /// <summary>
         /// Switches the logged-in user's running task over midnight: it is stopped at 23:59:59 and
         /// started again at 00:00:00. Returns whether a task was switched.
         /// </summary>
-        async Task<bool> GuardMidnigthWorkingTime() {
+        async Task<bool> GuardMidnightWorkingTime() {
             if (!_appStateService.IsUserLogin || _appStateService.User == null) {
                 return false;
             }

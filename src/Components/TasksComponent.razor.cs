@@ -8,7 +8,7 @@ using TimeTracking.Services;
 
 namespace TimeTracking.Components
 {
-    public class TasksComponnet : ComponentBase, IAsyncDisposable
+    public class TasksComponent : ComponentBase, IAsyncDisposable
     {
         [Inject] private IConfiguration Configuration { get; set; }
         [Inject] private NavigationManager NavigationManager { get; set; }
@@ -217,7 +217,7 @@ namespace TimeTracking.Components
             timeToGetOut = string.Empty;
             runningTask = new WorkingTask(new WorkingTaskBase());
             await base.OnInitializedAsync();
-            Console.WriteLine("OnInitializedAsync  TasksComponnet.razor");
+            Console.WriteLine("OnInitializedAsync  TasksComponent.razor");
 
             await InvokeAsync(StateHasChanged);
             try
