@@ -33,7 +33,7 @@ namespace TimeTracking.API
     {
         private readonly IHttpClientFactory _httpClientFactory;
         private readonly IAuthService _authService;
-        private readonly Providers.LocalStoreSQLiteProvider _localStorageProveder;
+        private readonly Providers.LocalStoreSQLiteProvider _localStoreProvider;
         private readonly ILogger<RennetiaApiWrapper> _logger;
         private readonly AppStateEventHelper _appStateEventHelper;
         private readonly IConfiguration _configuration;
@@ -62,11 +62,11 @@ namespace TimeTracking.API
         private bool LogRawJsonResponses =>
             _configuration.GetValue("ApiLogging:LogRawJsonResponses", false);
 
-        /// <summary>Enable to log entire js0n resposne from Get Tasks API</summary>
+        /// <summary>Enable to log entire JSON response from Get Tasks API</summary>
         private bool LogTasksJsonResponse =>
             _configuration.GetValue("ApiLogging:LogTasksJsonResponse", false);
 
-        /// <summary>Enable to log the entire js0n resposne from Get Users API</summary>
+        /// <summary>Enable to log the entire JSON response from Get Users API</summary>
         private bool LogUsersJsonResponse =>
             _configuration.GetValue("ApiLogging:LogUsersJsonResponse", false);
 
@@ -139,7 +139,7 @@ namespace TimeTracking.API
 
         public RennetiaApiWrapper(IHttpClientFactory httpClientFactory,
             IAuthService authService,
-            Providers.LocalStoreSQLiteProvider localStorageProveder,
+            Providers.LocalStoreSQLiteProvider localStoreProvider,
             ILogger<RennetiaApiWrapper> logger,
             AppStateEventHelper appStateEventHelper,
             IConfiguration configuration)
@@ -147,7 +147,7 @@ namespace TimeTracking.API
             _logger = logger;
             _httpClientFactory = httpClientFactory;
             _authService = authService;
-            _localStorageProveder = localStorageProveder;
+            _localStoreProvider = localStoreProvider;
             _appStateEventHelper = appStateEventHelper;
             _configuration = configuration;
         }
@@ -197,7 +197,7 @@ namespace TimeTracking.API
         /// </summary>
         public async Task<List<WorkingTimeDTO>> GetWorkingTimesAsync(DateOnly? dateFrom = null)
         {
-            if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
+            if (string.IsNullOrEmpty(_localStoreProvider.AccessToken))
             {
                 _logger.LogWarning("❌ Cannot fetch working times - no access token");
                 return new List<WorkingTimeDTO>();
@@ -324,10 +324,9 @@ namespace TimeTracking.API
         private List<WorkingTaskBase> GenerateSampleWorkingTaskBaseData()
         {
             var sampleWorkingTaskBases = new List<WorkingTaskBase>();
-            var random = new Random();
             var sampleUserCardCodes = new[] { 1001, 1003, 1004, 1005 };
 
-            const int userId = 200;
+            const int projectId = 200;
             const int parentTaskId = 300; // parent task
 
             for (int i = 1; i <= 30; i++)
@@ -340,7 +339,7 @@ namespace TimeTracking.API
                     TaskNumber = $"T-{i:000}",
                     RevisionId = i,
                     RevisionNumber = $"R-{i:000}",
-                    ProjectId = i % 4 == 0 ? userId : i,
+                    ProjectId = i % 4 == 0 ? projectId : i,
                     ProjectName = $"Project {i}",
                     ProjectNumber = $"P-{i:000}",
                     ProjectCode = $"PRJ-{i:000}",
@@ -544,7 +543,7 @@ namespace TimeTracking.API
         public async Task<List<int>> GetWorkTimeReportAsync()
         {
             var result = new List<int>();
-            if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
+            if (string.IsNullOrEmpty(_localStoreProvider.AccessToken))
             {
                 return result;
             }
@@ -587,7 +586,7 @@ namespace TimeTracking.API
         {
             var result = new BatchSaveResultDTO();
 
-            if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
+            if (string.IsNullOrEmpty(_localStoreProvider.AccessToken))
             {
                 _logger.LogWarning("❌ Cannot sync batch - no access token");
                 return result;
@@ -701,7 +700,7 @@ namespace TimeTracking.API
                 var accessToken = string.Empty;
                 try
                 {
-                    accessToken = _localStorageProveder.AccessToken;
+                    accessToken = _localStoreProvider.AccessToken;
                     HttpResponseMessage response = await httpClient.PostAsync("api/time-tracker/save?access_token=" + accessToken, content).ConfigureAwait(false);
 
                     _logger.LogInformation($"📥 Batch response: HTTP {(int)response.StatusCode} {response.StatusCode}");
@@ -712,7 +711,7 @@ namespace TimeTracking.API
                     {
                         _logger.LogWarning("🔐 Access forbidden - refreshing token...");
                         await _authService.RefreshToken().ConfigureAwait(false);
-                        accessToken = _localStorageProveder.AccessToken;
+                        accessToken = _localStoreProvider.AccessToken;
                         response = await httpClient.PostAsync("api/time-tracker/save?access_token=" + accessToken, content).ConfigureAwait(false);
                         _logger.LogInformation($"📥 Response after token refresh: HTTP {(int)response.StatusCode}");
                     }
@@ -955,7 +954,7 @@ namespace TimeTracking.API
         /// </summary>
         public async Task<bool> SaveWorkingTimeAsync(WorkTime workTime)
         {
-            if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
+            if (string.IsNullOrEmpty(_localStoreProvider.AccessToken))
             {
                 _logger.LogWarning($"❌ Cannot sync WorkTime ID: {workTime.Id} - no access token");
                 return false;
@@ -985,7 +984,7 @@ namespace TimeTracking.API
                 {
                     _logger.LogDebug($"Syncing WorkTime ID: {workTime.Id}, RevId: {workTime.RevId}, Start: {workTime.IsStartSync}, Stop: {workTime.IsStopSync}");
 
-                    accessToken = _localStorageProveder.AccessToken;
+                    accessToken = _localStoreProvider.AccessToken;
                     HttpResponseMessage response = await httpClient.PostAsync("api/time-tracker/save?access_token=" + accessToken, content).ConfigureAwait(false);
 
                     _logger.LogInformation($"📥 Response from API: HTTP {(int)response.StatusCode} {response.StatusCode}");
@@ -995,7 +994,7 @@ namespace TimeTracking.API
                     {
                         _logger.LogWarning("🔐 Access forbidden - refreshing token...");
                         await _authService.RefreshToken().ConfigureAwait(false);
-                        accessToken = _localStorageProveder.AccessToken;
+                        accessToken = _localStoreProvider.AccessToken;
 
                         // Build request for retry
                         response = await httpClient.PostAsync("api/time-tracker/save?access_token=" + accessToken, content).ConfigureAwait(false);
@@ -1088,13 +1087,13 @@ namespace TimeTracking.API
             var accessToken = string.Empty;
             try
             {
-                accessToken = _localStorageProveder.AccessToken;
+                accessToken = _localStoreProvider.AccessToken;
                 HttpResponseMessage response = await httpClient.PostAsync(route + "?access_token=" + accessToken, null).ConfigureAwait(false);
 
                 if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
                     await _authService.RefreshToken().ConfigureAwait(false);
-                    accessToken = _localStorageProveder.AccessToken;
+                    accessToken = _localStoreProvider.AccessToken;
                     response = await httpClient.PostAsync(route + "?access_token=" + accessToken, null).ConfigureAwait(false);
                 }
 
@@ -1152,7 +1151,7 @@ namespace TimeTracking.API
                     // The retry reads the stored token directly and does not go through
                     // GetAccessToken, so an empty token after the refresh is sent as-is.
                     await _authService.RefreshToken().ConfigureAwait(false);
-                    accessToken = _localStorageProveder.AccessToken;
+                    accessToken = _localStoreProvider.AccessToken;
                     fullRoute = route.Contains("?")
                         ? route + "&access_token=" + accessToken
                         : route + "?access_token=" + accessToken;
@@ -1207,15 +1206,15 @@ namespace TimeTracking.API
         /// </summary>
         string GetAccessToken()
         {
-            if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
+            if (string.IsNullOrEmpty(_localStoreProvider.AccessToken))
             {
                 // Run off the caller's synchronization context: a Blazor event handler blocked
                 // here would otherwise wait forever for the authorization's continuations.
-                var result = Task.Run(() => _authService.ApiAutorize()).Result;
+                var result = Task.Run(() => _authService.ApiAuthorize()).Result;
 
-                return _localStorageProveder.AccessToken;
+                return _localStoreProvider.AccessToken;
             }
-            return _localStorageProveder.AccessToken;
+            return _localStoreProvider.AccessToken;
         }
 
     }

@@ -33,7 +33,7 @@ namespace TimeTracking.Components
         private string timeToStop { get; set; } = string.Empty;
         private string timeToGetOut { get; set; } = string.Empty;
         private bool hasAnyTask;
-        private bool showAllertMsg;
+        private bool showAlertMsg;
         private bool hasOneTask;
         private bool tasksHasLoaded;
         private WorkingTask runningTask;
@@ -68,12 +68,12 @@ namespace TimeTracking.Components
             __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.TouchEventArgs>(7, "ontouchstart", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.TouchEventArgs>((object)this, new System.Action(OnUserActivity)));
             // Render order: stop alert first, then no tasks, then break screen, then single task,
             // then list. A break hides the task even when one is running.
-            if (showAllertMsg)
+            if (showAlertMsg)
             {
                 __builder.AddMarkupContent(8, "<div class=\"alert-container success\">Zadanie zostało zatrzymane</div>");
 
             }
-            else if (!showAllertMsg && tasksHasLoaded)
+            else if (!showAlertMsg && tasksHasLoaded)
             {
                 
                 if (hasAnyTask == false)
@@ -212,7 +212,7 @@ namespace TimeTracking.Components
             timeHasStarted = false;
             hasOneTask = false;
             tasksHasLoaded = false;
-            showAllertMsg = false;
+            showAlertMsg = false;
             timeToStop = string.Empty;
             timeToGetOut = string.Empty;
             runningTask = new WorkingTask(new WorkingTaskBase());
@@ -512,7 +512,7 @@ namespace TimeTracking.Components
                 }
             }
             var stopped = taskList.First(t => t.TaskId == startedId);
-            var currentAmout = (int)stopped.CurrentTimeAmount.TotalSeconds;
+            var currentAmount = (int)stopped.CurrentTimeAmount.TotalSeconds;
             // The local flag is cleared before the service call, so the UI no longer treats the
             // task as running even while the stop is still in progress.
             stopped.IsRunning = false;
@@ -543,10 +543,10 @@ namespace TimeTracking.Components
                 {
                     Console.WriteLine($"⏸️ Cannot start task - user is in break until {_breakEndTime.Value:HH:mm}");
                     // Show alert
-                    showAllertMsg = true;
+                    showAlertMsg = true;
                     await InvokeAsync(() => { StateHasChanged(); });
                     await Task.Delay(2000);
-                    showAllertMsg = false;
+                    showAlertMsg = false;
                     await InvokeAsync(() => { StateHasChanged(); });
 
                     return;
@@ -576,21 +576,21 @@ namespace TimeTracking.Components
             }
             // First throws when the id is not in the current taskList.
             var started = taskList.First(t => t.TaskId == startedId);
-            var currentAmout = 0;
-            // Every running task is cleared so that only one runs at a time. currentAmout keeps
+            var currentAmount = 0;
+            // Every running task is cleared so that only one runs at a time. currentAmount keeps
             // the elapsed seconds of the last one cleared and is passed to the service with the
             // new task.
             var tasksWithRunningState = taskList.Where(t => t.IsRunning).ToList();
             foreach (var task in tasksWithRunningState)
             {
                 task.IsRunning = false;
-                currentAmout = (int)task.CurrentTimeAmount.TotalSeconds;
+                currentAmount = (int)task.CurrentTimeAmount.TotalSeconds;
             }
             started.IsRunning = true;
             runningTask = started;
             try
             {
-                await workingTimeService.StartAndStopTaskAsync(started, currentAmout);
+                await workingTimeService.StartAndStopTaskAsync(started, currentAmount);
                 appStateEventHelper.SetIsWorkTimeCountingState(true);
             }
             catch (InvalidOperationException ex)
@@ -604,10 +604,10 @@ namespace TimeTracking.Components
                 runningTask = tasksWithRunningState.FirstOrDefault(t => t != started) ?? runningTask;
 
                 // Show error to user
-                showAllertMsg = true;
+                showAlertMsg = true;
                 await InvokeAsync(() => { StateHasChanged(); });
                 await Task.Delay(3000);
-                showAllertMsg = false;
+                showAlertMsg = false;
                 await InvokeAsync(() => { StateHasChanged(); });
 
                 // The list's idle checker, cancelled above, starts again so the idle logout still

@@ -16,14 +16,14 @@ namespace TimeTracking.Model
             {
                 // A sign is shown only when a month base is set; base -2 h with 1 h 30 min worked
                 // gives "-00:30".
-                var pom = MonthBaseTime + (TimeAmount + CurrentTimeAmount);
-                var znak = "";
-                if (MonthBaseTime.Ticks != 0) { znak = pom.Ticks < 0 ? "-" : "+"; }
+                var total = MonthBaseTime + (TimeAmount + CurrentTimeAmount);
+                var sign = "";
+                if (MonthBaseTime.Ticks != 0) { sign = total.Ticks < 0 ? "-" : "+"; }
 
                 // The sign is set apart so that negative hours and minutes both print without a
                 // minus of their own.
-                znak += $"{Math.Abs((int)pom.TotalHours):d2}";
-                return $"{znak}:{Math.Abs(pom.Minutes):d2}";
+                sign += $"{Math.Abs((int)total.TotalHours):d2}";
+                return $"{sign}:{Math.Abs(total.Minutes):d2}";
             }
         }
 
@@ -41,15 +41,15 @@ namespace TimeTracking.Model
             }
         }
 
-        private bool isRuning = false;
+        private bool isRunning = false;
         public bool IsRunning
         {
-            get => isRuning;
+            get => isRunning;
             set
             {
-                if (value != isRuning)
+                if (value != isRunning)
                 {
-                    isRuning = value;
+                    isRunning = value;
                 }
             }
         }

@@ -19,7 +19,7 @@ namespace TimeTracking.Pages
         string progress { get; set; } = string.Empty;
         string total { get; set; } = string.Empty;
 
-        private bool IsCurrentVertionIsUpToDate;
+        private bool IsCurrentVersionUpToDate;
 
         /// <summary>
         /// Each sequence number must stay fixed to its source position for Blazor's diffing. The
@@ -28,7 +28,7 @@ namespace TimeTracking.Pages
         /// </summary>
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
-            if (IsCurrentVertionIsUpToDate)
+            if (IsCurrentVersionUpToDate)
             {
                 __builder.OpenElement(0, "div");
                 __builder.AddAttribute(1, "class", "rennetia-timetraking-app-modal");
@@ -129,7 +129,7 @@ namespace TimeTracking.Pages
             // The app counts as up to date when no new version is known (null or empty) or when
             // both version strings are equal. This flag picks which of the two layouts is
             // rendered.
-            IsCurrentVertionIsUpToDate = string.IsNullOrEmpty(newVersion) || currentVersion == newVersion;
+            IsCurrentVersionUpToDate = string.IsNullOrEmpty(newVersion) || currentVersion == newVersion;
             // The handlers are kept so Dispose can unsubscribe them when the page closes.
             Electron.AutoUpdater.OnUpdateDownloaded += onUpdateDownloaded = async info =>
             {

@@ -72,7 +72,7 @@ namespace TimeTracking.Providers
 
         private void InitializeElectronUpdater(ILogger logger)
         {
-            Task.Run(() => GetCurrestAppVersionToLog());
+            Task.Run(() => GetCurrentAppVersionToLog());
             // Installing happens only through RunUpdateProcess, after work is stopped and synced,
             // and never automatically when the app quits.
             ElectronNET.API.Electron.AutoUpdater.AutoInstallOnAppQuit = false;
@@ -103,7 +103,7 @@ namespace TimeTracking.Providers
 
             ElectronNET.API.Electron.AutoUpdater.OnUpdateNotAvailable += async (UpdateInfo info) =>
             {
-                IsUpdateAvalable = false;
+                IsUpdateAvailable = false;
                 System.Console.WriteLine("Update checker - no update available: " + info.Version);
                 logger.LogInformation("Update checker OnUpdateNotAvailable " + info.Version);
                 _updateCheckStartTime = null; // Watchdog: Check abgeschlossen
@@ -116,7 +116,7 @@ namespace TimeTracking.Providers
 
             ElectronNET.API.Electron.AutoUpdater.OnUpdateAvailable += async (UpdateInfo info) =>
             {
-                IsUpdateAvalable = true;
+                IsUpdateAvailable = true;
                 NewAppVersion = info.Version;
                 logger.LogInformation("Update available: " + info.Version + ", download will start automatically");
                 _updateCheckStartTime = null; // Watchdog: Check abgeschlossen
@@ -194,7 +194,7 @@ namespace TimeTracking.Providers
                 {
                     _logger.LogError($"Update check appears stuck (duration: {checkDuration:F1} min). Resetting state.");
                     _updateCheckStartTime = null;
-                    IsUpdateAvalable = false;
+                    IsUpdateAvailable = false;
                     IsUpdateDownloaded = false;
                 }
             }
@@ -207,7 +207,7 @@ namespace TimeTracking.Providers
                 {
                     _logger.LogError($"Update download appears stuck (duration: {downloadDuration:F1} min). Resetting state.");
                     _downloadStartTime = null;
-                    IsUpdateAvalable = false;
+                    IsUpdateAvailable = false;
                     IsUpdateDownloaded = false;
                     // Clearing percent makes AppHaveToBeUpdated treat the download as not in
                     // progress again.
@@ -240,15 +240,15 @@ namespace TimeTracking.Providers
                 _logger.LogInformation("AppHaveToBeUpdated 1");
                 return;
             }
-            _logger.LogInformation($"AppHaveToBeUpdated NewAppVersion {NewAppVersion ?? "null"} , percent {percent ?? "00"}, IsUpdateAvalable {IsUpdateAvalable}");
+            _logger.LogInformation($"AppHaveToBeUpdated NewAppVersion {NewAppVersion ?? "null"} , percent {percent ?? "00"}, IsUpdateAvailable {IsUpdateAvailable}");
             // Blocks synchronously on the check. If a check is already running, the lock makes
             // this return false at once without waiting for it.
             _ = CheckIfUpdateIsAvailable().Result;
             _logger.LogInformation($"AppHaveToBeUpdated 1.2");
-            _logger.LogInformation($"AppHaveToBeUpdated NewAppVersion {NewAppVersion ?? "null"} , percent {percent ?? "00"}, IsUpdateAvalable {IsUpdateAvalable}");
+            _logger.LogInformation($"AppHaveToBeUpdated NewAppVersion {NewAppVersion ?? "null"} , percent {percent ?? "00"}, IsUpdateAvailable {IsUpdateAvailable}");
             // Shows the obsolete-version window when no update is flagged or no download progress
             // has been seen yet. The _guardWindow check keeps this to a single message window.
-            if (!IsUpdateAvalable || string.IsNullOrEmpty(percent))
+            if (!IsUpdateAvailable || string.IsNullOrEmpty(percent))
             {
                 _logger.LogInformation("AppHaveToBeUpdated 2");
                 if (_guardWindow == null)
@@ -279,10 +279,10 @@ namespace TimeTracking.Providers
         /// true if an update is available; otherwise, false.
         /// </summary>
         /// <remarks>This property reflects the current update availability state.</remarks>
-        public bool IsUpdateAvalable { get; internal set; } = false;
+        public bool IsUpdateAvailable { get; internal set; } = false;
         public bool IsUpdateDownloaded { get; internal set; } = false;
 
-        private async Task GetCurrestAppVersionToLog()
+        private async Task GetCurrentAppVersionToLog()
         {
             var currentVersion = await ElectronNET.API.Electron.App.GetVersionAsync().ConfigureAwait(false);
             this.CurrentAppVersion = currentVersion;
@@ -313,7 +313,7 @@ namespace TimeTracking.Providers
 
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                 {
-                    IsUpdateAvalable = false;
+                    IsUpdateAvailable = false;
                     await OpenUpdateMessageWindow().ConfigureAwait(false);
                     return false;
                 }
@@ -346,7 +346,7 @@ namespace TimeTracking.Providers
                 // Watchdog: Reset bei Fehler
                 _updateCheckStartTime = null;
                 IsUpdateDownloaded = false;
-                IsUpdateAvalable = false;
+                IsUpdateAvailable = false;
 
                 return false;
             }
@@ -406,7 +406,7 @@ namespace TimeTracking.Providers
             {
                 _logger.LogError("error during the update check: " + e.Message, e);
                 IsUpdateDownloaded = false;
-                IsUpdateAvalable = false;
+                IsUpdateAvailable = false;
             }
             return false;
         }
@@ -429,7 +429,7 @@ namespace TimeTracking.Providers
                 {
                     _logger.LogInformation("Update not downloaded");
                     IsUpdateDownloaded = false;
-                    IsUpdateAvalable = false;
+                    IsUpdateAvailable = false;
                 }
             }
             catch (Exception ex)
@@ -437,7 +437,7 @@ namespace TimeTracking.Providers
                 _logger.LogInformation("error during the update: " + ex.Message);
                 _logger.LogError("error during the update: " + ex.Message, ex);
                 IsUpdateDownloaded = false;
-                IsUpdateAvalable = false;
+                IsUpdateAvailable = false;
                 // After any failure while preparing the install, the app exits with code 0 and no
                 // update is installed.
                 ElectronNET.API.Electron.App.Exit(0);

@@ -35,7 +35,7 @@ public class AuthService : IAuthService
         _appStateEventHelper = appStateEventHelper;
     }
 
-    public async Task<LoginResult> ApiAutorize()
+    public async Task<LoginResult> ApiAuthorize()
     {
         LoginResult loginResult = await CallOauth(GetTokenContent(_appStateEventHelper.TerminalId, _appStateEventHelper.TerminalPass)).ConfigureAwait(false);
         if (loginResult?.Successful == true)

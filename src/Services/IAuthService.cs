@@ -7,7 +7,7 @@ namespace TimeTracking.Services;
 /// </summary>
 public interface IAuthService
 {
-    Task<LoginResult> ApiAutorize();
+    Task<LoginResult> ApiAuthorize();
     Task<CardLogin> Login(LoginModel loginModel);
     Task RefreshToken();
     Task Logout();

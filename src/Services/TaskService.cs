@@ -265,7 +265,7 @@ namespace TimeTracking.Services
             var shouldApplyProjectFilter = !hasActiveWork && allowedProjectIds.Count > 0;
             var allowedProjectIdsSet = shouldApplyProjectFilter ? allowedProjectIds.ToHashSet() : new HashSet<int>();
 
-            var watChedTasks = await dbContext.Tasks.AsNoTracking()
+            var userTasks = await dbContext.Tasks.AsNoTracking()
                 .Where(predicate)
                 .Where(t => !shouldApplyProjectFilter || allowedProjectIdsSet.Contains(t.ProjectId))
                 .OrderBy(t => t.IsGhostTask)
@@ -278,7 +278,7 @@ namespace TimeTracking.Services
 
             // The visibility filter runs in memory after the query. Tasks that are not "At work"
             // appear only when this user has a running work time on them.
-            return watChedTasks
+            return userTasks
                 .Where(t => ShouldTaskBeVisible(t.Status, workingTimeLookup.ContainsKey(t.RevisionId)))
                 .Select(bt => new WorkingTask(bt, workingTimeLookup.TryGetValue(bt.RevisionId, out var startTime) ? startTime : (DateTime?)null))
                 .ToList();
@@ -411,8 +411,8 @@ namespace TimeTracking.Services
                     // duplicates. Within one key the newest SystemUpdateAt wins. On a tie, ThenBy
                     // sorts false before true, so a row that is not "At work" is taken before an
                     // "At work" one.
-                    var (normalizedWats, duplicateApiRowsRemoved) = NormalizeApiTasksForSync(apiTasks);
-                    apiTasks = normalizedWats;
+                    var (normalizedTasks, duplicateApiRowsRemoved) = NormalizeApiTasksForSync(apiTasks);
+                    apiTasks = normalizedTasks;
                     if (duplicateApiRowsRemoved > 0)
                     {
                         _logger.LogWarning($"Filtered out {duplicateApiRowsRemoved} duplicate task rows from API payload by key (RevisionId + ResponsibilityUserId)");

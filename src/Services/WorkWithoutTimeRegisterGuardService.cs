@@ -25,7 +25,7 @@ namespace TimeTracking.Services
             timerTime = 45 * 60 * 1000; // 45 min.
 #endif
             _logger.LogInformation("WorkWithoutTimeRegisterGuardService config");
-            _timer.Elapsed += GuardWindowTimwrElapsed;
+            _timer.Elapsed += GuardWindowTimerElapsed;
             _timer.Interval = timerTime;
             _appStateService.OnIsWorkTimeCountingChanged += AppStateService_OnIsWorkTimeCountingChanged; ;
             AppStateService_OnIsWorkTimeCountingChanged();
@@ -53,7 +53,7 @@ namespace TimeTracking.Services
             }
         }
 
-        private async void GuardWindowTimwrElapsed(object sender, ElapsedEventArgs e)
+        private async void GuardWindowTimerElapsed(object sender, ElapsedEventArgs e)
         {
             _timer.Stop();
             if (_appStateService.IsWorkTimeCounting || !IsUserLogIn)
@@ -63,7 +63,7 @@ namespace TimeTracking.Services
 
             if (_guardWindow == null)
             {
-                Startup.Window.Restore();//window firsly should be restored. Because if createn on miaimize status it won't be restored.
+                Startup.Window.Restore();//window firstly should be restored. Because if created in minimized status it won't be restored.
                 _logger.LogInformation("SHOW WorkWithoutTimeRegisterGuardService window");
                 _guardWindow = await _messageWindowFactory.CreateWindowAsync("WorkWithoutTimeRegisterGuard");
             }

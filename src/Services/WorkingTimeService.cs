@@ -86,7 +86,7 @@ namespace TimeTracking.Services
                         _logger.LogInformation($"WorkingTimeService health check - Iteration: {iterationCount}, Memory: {memoryMB} MB");
                     }
 
-                    await BackgroudTimeSynchronizerAsync();
+                    await BackgroundTimeSynchronizerAsync();
 
                     // Automatic cleanup (configurable)
                     if (EnableAutoCleanup && ShouldRunCleanup())
@@ -117,7 +117,7 @@ namespace TimeTracking.Services
         /// <summary>
         /// OPTIMIZED background resource time synchronization service
         /// </summary>
-        public async Task BackgroudTimeSynchronizerAsync()
+        public async Task BackgroundTimeSynchronizerAsync()
         {
             // Prevent multiple instances.
             if (!await _syncLock.WaitAsync(0))
@@ -594,7 +594,7 @@ namespace TimeTracking.Services
 
             // Called after the write lock is released. The sync takes that lock again inside the
             // split and the reverse pull, so calling it while holding the lock would wait forever.
-            await BackgroudTimeSynchronizerAsync().ConfigureAwait(false);
+            await BackgroundTimeSynchronizerAsync().ConfigureAwait(false);
         }
 
 
@@ -778,7 +778,7 @@ namespace TimeTracking.Services
         /// <summary>
         /// Rounds date time to whole seconds method
         /// </summary>
-        private static DateTime? GetRoundDateTimetofullSeconds(DateTime? date = null)
+        private static DateTime? GetRoundDateTimeToFullSeconds(DateTime? date = null)
         {
             // Null and MinValue both mean "now". Either way milliseconds are cut, so stored times
             // are whole seconds.
@@ -827,8 +827,8 @@ namespace TimeTracking.Services
                 startDate = DateTime.Now.AtMidnight();
             }
 
-            stopDate = GetRoundDateTimetofullSeconds(stopDate);
-            startDate = GetRoundDateTimetofullSeconds(startDate);
+            stopDate = GetRoundDateTimeToFullSeconds(stopDate);
+            startDate = GetRoundDateTimeToFullSeconds(startDate);
 
             // Create new WorkTime
             var newWorkTime = new WorkTime
@@ -907,7 +907,7 @@ namespace TimeTracking.Services
             }
 
             int UserId = _appStateService.User?.UserId ?? 0;
-            DateTime? stopDate = GetRoundDateTimetofullSeconds(DateTime.Now);
+            DateTime? stopDate = GetRoundDateTimeToFullSeconds(DateTime.Now);
 
             // BREAK PROTECTION: Check if stop falls in break - adjust stop time
             var (adjustedStopDate, breakUntilTime) = await _workBreakService.AdjustStopTimeForBreakAsync(UserId, stopDate.Value);
@@ -1201,7 +1201,7 @@ namespace TimeTracking.Services
             }
 
             // Collapse duplicated API rows (same user + rev + finished + start) before any matching/duplicate-removal logic.
-            var apiList1 = apiList
+            var apiWorkTimes = apiList
                 .Where(a => a.id > 0 && TryGetApiStartDateTime(a, out _))
                 .GroupBy(a => new
                 {
@@ -1228,9 +1228,7 @@ namespace TimeTracking.Services
 
             // Set of users present in API response - restricts the sync to relevant users only
             // and avoids touching other users/stations whose data is not part of this sync.
-            var usersInApiResponse = apiList1.Select(a => a.userId).Distinct().ToHashSet();
-
-            var apiWorkTimes = apiList1;
+            var usersInApiResponse = apiWorkTimes.Select(a => a.userId).Distinct().ToHashSet();
 
             // Sync window start = dateFrom (matching API request), converted to DateTime at midnight local
             var syncWindowStart = dateFrom.ToDateTime(TimeOnly.MinValue);
@@ -1348,14 +1346,14 @@ namespace TimeTracking.Services
                             continue;
 
                         // Match local row by ServerId
-                        if (localByServerId.TryGetValue(api.id, out var local1))
+                        if (localByServerId.TryGetValue(api.id, out var matchedLocal))
                         {
                             // apply all fields from API (only if something changed)
-                            if (ApplyApiDataToLocal(local1, api, taskIdByRevisionAndUser))
+                            if (ApplyApiDataToLocal(matchedLocal, api, taskIdByRevisionAndUser))
                             {
                                 anyChanges = true;
                             }
-                            matchedLocalIds.Add(local1.Id);
+                            matchedLocalIds.Add(matchedLocal.Id);
                             continue;
                         }
 

@@ -50,7 +50,7 @@ public class SyncTests
         wiring.Api.On("api/time-tracker/save", (_, body) => TestApiHandler.Json(JsonSerializer.Serialize(
             JsonDocument.Parse(body).RootElement.EnumerateArray().Select(r => new { id = r.GetProperty("id").GetInt32(), workingTimeId = 500 + r.GetProperty("id").GetInt32(), status = true }))));
 
-        await wiring.Get<WorkingTimeService>().BackgroudTimeSynchronizerAsync();
+        await wiring.Get<WorkingTimeService>().BackgroundTimeSynchronizerAsync();
 
         var posts = wiring.Api.BodiesOf("api/time-tracker/save").Select(b => JsonDocument.Parse(b).RootElement).ToList();
         Assert.Equal(2, posts.Count);
@@ -133,7 +133,7 @@ public class SyncTests
         wiring.AppState.OnWorkTimeCountingChangedOnBackend += () => { using var read = new Context(); statusSeenByListener = read.WorkTime.Single(w => w.Id == gone.Id).FinishStatus; };
         wiring.Api.OnJson("api/working_time/fetch", $$$"""[{"id":88,"userId":101,"revisionId":9002,"finished":true,"status":0,"timeAmount":0,"startDate":{"dateTime":"{{{today:yyyy-MM-dd}}} 00:10:00"},"stopDate":{"dateTime":"{{{today:yyyy-MM-dd}}} 00:55:00"}}]""");
 
-        await wiring.Get<WorkingTimeService>().BackgroudTimeSynchronizerAsync();
+        await wiring.Get<WorkingTimeService>().BackgroundTimeSynchronizerAsync();
 
         using var db = new Context();
         var imported = db.WorkTime.Single(w => w.ServerId == 88);
