@@ -97,7 +97,7 @@ namespace TimeTracking.API
                 ParentProjectName = obj.parentProjectName,
                 TaskType = obj.taskType,
                 ParentRevNumber = obj.parentRevNumber,
-                IsDelegation = (obj.isDelegation.GetValueOrDefault() == 1) ? true : false,
+                IsDelegation = obj.isDelegation.GetValueOrDefault() == 1,
                 Category = obj.category,
                 ResponsibilityUserCardCode = obj.ResponsibilityUserCardCode,
                 ResponsibilityUserId = obj.ResponsibilityUserId ?? 0,
@@ -105,7 +105,7 @@ namespace TimeTracking.API
                 Group = obj.group,
                 Priority = obj.priorityName,
                 Status = obj.status,
-                ProjectId = (obj.projectId) ?? 0,
+                ProjectId = obj.projectId ?? 0,
                 ProjectName = obj.projectFullName,
                 ProjectNumber = obj.projectName,
                 WBS = obj.wbs,
@@ -219,7 +219,7 @@ namespace TimeTracking.API
             {
                 _logger.LogDebug("GetWorkingTimesAsync request: api/working_time/fetch" + additionalParams);
 
-                stringResult = await ApiGetCallAsync("api/working_time/fetch", additionalParams).ConfigureAwait(false);
+                stringResult = await ApiGetCallAsync($"{workTimeReadRoute}/fetch", additionalParams).ConfigureAwait(false);
 
                 if (LogRawJsonResponses)
                 {
@@ -452,7 +452,7 @@ namespace TimeTracking.API
             try
             {
                 var dateParam = updateFrom?.ToString("yyyy-MM-dd") ?? DateTime.Now.AddMonths(-6).ToString("yyyy-MM-dd");
-                stringResult = await ApiGetCallAsync($"api/tasks?date={dateParam}").ConfigureAwait(false);
+                stringResult = await ApiGetCallAsync($"{tasksRoute}?date={dateParam}").ConfigureAwait(false);
 
                 if (LogTasksJsonResponse || LogRawJsonResponses)
                 {
@@ -618,8 +618,7 @@ namespace TimeTracking.API
             if (!userRevisionGroups.Any())
             {
                 // No conflicts - send as single batch
-                var singleResult = await SaveWorkingTimeBatchSingleAsync(workTimeList);
-                return singleResult;
+                return await SaveWorkingTimeBatchSingleAsync(workTimeList);
             }
 
             // Conflicts detected - split STOP and START records
@@ -701,7 +700,7 @@ namespace TimeTracking.API
                 try
                 {
                     accessToken = _localStoreProvider.AccessToken;
-                    HttpResponseMessage response = await httpClient.PostAsync("api/time-tracker/save?access_token=" + accessToken, content).ConfigureAwait(false);
+                    HttpResponseMessage response = await httpClient.PostAsync(workTimeRoute + "/save?access_token=" + accessToken, content).ConfigureAwait(false);
 
                     _logger.LogInformation($"📥 Batch response: HTTP {(int)response.StatusCode} {response.StatusCode}");
 
@@ -712,7 +711,7 @@ namespace TimeTracking.API
                         _logger.LogWarning("🔐 Access forbidden - refreshing token...");
                         await _authService.RefreshToken().ConfigureAwait(false);
                         accessToken = _localStoreProvider.AccessToken;
-                        response = await httpClient.PostAsync("api/time-tracker/save?access_token=" + accessToken, content).ConfigureAwait(false);
+                        response = await httpClient.PostAsync(workTimeRoute + "/save?access_token=" + accessToken, content).ConfigureAwait(false);
                         _logger.LogInformation($"📥 Response after token refresh: HTTP {(int)response.StatusCode}");
                     }
 
@@ -985,7 +984,7 @@ namespace TimeTracking.API
                     _logger.LogDebug($"Syncing WorkTime ID: {workTime.Id}, RevId: {workTime.RevId}, Start: {workTime.IsStartSync}, Stop: {workTime.IsStopSync}");
 
                     accessToken = _localStoreProvider.AccessToken;
-                    HttpResponseMessage response = await httpClient.PostAsync("api/time-tracker/save?access_token=" + accessToken, content).ConfigureAwait(false);
+                    HttpResponseMessage response = await httpClient.PostAsync(workTimeRoute + "/save?access_token=" + accessToken, content).ConfigureAwait(false);
 
                     _logger.LogInformation($"📥 Response from API: HTTP {(int)response.StatusCode} {response.StatusCode}");
 
@@ -997,7 +996,7 @@ namespace TimeTracking.API
                         accessToken = _localStoreProvider.AccessToken;
 
                         // Build request for retry
-                        response = await httpClient.PostAsync("api/time-tracker/save?access_token=" + accessToken, content).ConfigureAwait(false);
+                        response = await httpClient.PostAsync(workTimeRoute + "/save?access_token=" + accessToken, content).ConfigureAwait(false);
                         _logger.LogInformation($"📥 Response after token refresh: HTTP {(int)response.StatusCode} {response.StatusCode}");
                     }
 
@@ -1196,8 +1195,7 @@ namespace TimeTracking.API
         {
             var separator = route.Contains("?") ? "&" : "?";
             var fullRoute = route + separator + additionalParams.TrimStart('&');
-            var result = await ApiGetCallAsync(fullRoute);
-            return result;
+            return await ApiGetCallAsync(fullRoute);
         }
 
         /// <summary>
@@ -1210,7 +1208,7 @@ namespace TimeTracking.API
             {
                 // Run off the caller's synchronization context: a Blazor event handler blocked
                 // here would otherwise wait forever for the authorization's continuations.
-                var result = Task.Run(() => _authService.ApiAuthorize()).Result;
+                Task.Run(() => _authService.ApiAuthorize()).Wait();
 
                 return _localStoreProvider.AccessToken;
             }

@@ -60,12 +60,12 @@ namespace TimeTracking.Components
             __builder.AddAttribute(1, "class", "body-container");
             // Activity handlers sit on the outer container, so any interaction anywhere on the
             // screen resets the idle timer.
-            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(2, "onmousemove", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Action(OnUserActivity)));
-            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(3, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>((object)this, new System.Action(OnUserActivity)));
-            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(4, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Action(OnUserActivity)));
-            __builder.AddAttribute<System.EventArgs>(5, "onscroll", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.EventArgs>((object)this, new System.Action(OnUserActivity)));
-            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.WheelEventArgs>(6, "onwheel", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.WheelEventArgs>((object)this, new System.Action(OnUserActivity)));
-            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.TouchEventArgs>(7, "ontouchstart", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.TouchEventArgs>((object)this, new System.Action(OnUserActivity)));
+            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(2, "onmousemove", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Action(OnUserActivity)));
+            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(3, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, new System.Action(OnUserActivity)));
+            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(4, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Action(OnUserActivity)));
+            __builder.AddAttribute<System.EventArgs>(5, "onscroll", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.EventArgs>(this, new System.Action(OnUserActivity)));
+            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.WheelEventArgs>(6, "onwheel", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.WheelEventArgs>(this, new System.Action(OnUserActivity)));
+            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.TouchEventArgs>(7, "ontouchstart", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.TouchEventArgs>(this, new System.Action(OnUserActivity)));
             // Render order: stop alert first, then no tasks, then break screen, then single task,
             // then list. A break hides the task even when one is running.
             if (showAlertMsg)
@@ -93,7 +93,7 @@ namespace TimeTracking.Components
                     __builder.AddAttribute(16, "class", "buttons-container");
                     __builder.OpenElement(17, "button");
                     __builder.AddAttribute(18, "class", "btn start");
-                    __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(19, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(LogOut)));
+                    __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(19, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Func<System.Threading.Tasks.Task>(LogOut)));
                     __builder.AddMarkupContent(20, "WYJDŹ ");
                     __builder.AddContent(21, timeToGetOut);
                     __builder.CloseElement();
@@ -143,7 +143,7 @@ namespace TimeTracking.Components
                     {
                         __builder.OpenElement(49, "button");
                         __builder.AddAttribute(50, "class", "btn start");
-                        __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(51, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(LogOut)));
+                        __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(51, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Func<System.Threading.Tasks.Task>(LogOut)));
                         __builder.AddMarkupContent(52, "PRACA ROZPOCZĘTA");
                         __builder.CloseElement();
                     }
@@ -153,7 +153,7 @@ namespace TimeTracking.Components
                         {
                             __builder.OpenElement(53, "button");
                             __builder.AddAttribute(54, "class", "btn stop");
-                            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(55, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(StopTask)));
+                            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(55, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Func<System.Threading.Tasks.Task>(StopTask)));
                             __builder.AddMarkupContent(56, "\r\n                            PRACA ZAKOŃCZONA ");
                             __builder.AddContent(57, timeToStop);
                             __builder.CloseElement();
@@ -162,7 +162,7 @@ namespace TimeTracking.Components
                         {
                             __builder.OpenElement(58, "button");
                             __builder.AddAttribute(59, "class", "btn stop");
-                            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(60, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(StartTask)));
+                            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(60, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Func<System.Threading.Tasks.Task>(StartTask)));
                             __builder.AddMarkupContent(61, "\r\n                            START\r\n                        ");
                             __builder.CloseElement();
                         }
@@ -176,9 +176,9 @@ namespace TimeTracking.Components
                     foreach (var task in GetFilteredTasks())
                     {
                         __builder.OpenComponent<TimeTracking.Components.Subcomponents.TaskComponent>(64);
-                        __builder.AddComponentParameter(65, "task", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<TimeTracking.Model.WorkingTask>(task));
-                        __builder.AddComponentParameter(66, "StartPressed", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<int?>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int?>((object)this, new System.Func<int?, System.Threading.Tasks.Task>(StartTaskProcedure))));
-                        __builder.AddComponentParameter(67, "StopPressed", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<int?>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int?>((object)this, new System.Func<int?, System.Threading.Tasks.Task>(StopTaskProcedure))));
+                        __builder.AddComponentParameter(65, "task", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<TimeTracking.Model.WorkingTask>(task));
+                        __builder.AddComponentParameter(66, "StartPressed", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<int?>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int?>(this, new System.Func<int?, System.Threading.Tasks.Task>(StartTaskProcedure))));
+                        __builder.AddComponentParameter(67, "StopPressed", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<int?>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int?>(this, new System.Func<int?, System.Threading.Tasks.Task>(StopTaskProcedure))));
                         __builder.CloseComponent();
                     }
                     __builder.CloseElement();
@@ -187,7 +187,7 @@ namespace TimeTracking.Components
                     __builder.AddAttribute(70, "class", "buttons-container");
                     __builder.OpenElement(71, "button");
                     __builder.AddAttribute(72, "class", "btn start");
-                    __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(73, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(LogOut)));
+                    __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(73, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Func<System.Threading.Tasks.Task>(LogOut)));
                     __builder.AddMarkupContent(74, "WYJDŹ ");
                     __builder.AddContent(75, timeToGetOut);
                     __builder.CloseElement();

@@ -372,10 +372,10 @@ namespace TimeTracking.Helpers
         #region TerminalId
 
         public string TerminalId { get; set; }
-        internal void SetTerminalId(string v)
+        internal void SetTerminalId(string terminalId)
         {
-            // A null v throws here, unlike SetTerminalPass, which keeps null.
-            TerminalId = v.Trim();
+            // A null terminalId throws here, unlike SetTerminalPass, which keeps null.
+            TerminalId = terminalId.Trim();
         }
 
         #endregion
@@ -383,9 +383,9 @@ namespace TimeTracking.Helpers
         #region TerminalPass
 
         public string TerminalPass { get; private set; }
-        internal void SetTerminalPass(string v)
+        internal void SetTerminalPass(string terminalPass)
         {
-            TerminalPass = v?.Trim();
+            TerminalPass = terminalPass?.Trim();
         }
        
         #endregion

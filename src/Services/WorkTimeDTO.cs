@@ -93,18 +93,18 @@ public class WorkTimeDTO
 
     public class UserWorkingTimeDTO
     {
-        public UserWorkingTimeDTO(WorkTime w)
+        public UserWorkingTimeDTO(WorkTime workTime)
         {
-            id = w.Id;
-            userId = w.UserId;
-            revisionId = w.RevId;
-            startDateTime = w.StartDateTime.ToString("yyyy-MM-dd HH:mm:ss");
-            stopDateTime = w.StopDateTime > w.StartDateTime ? w.StopDateTime.ToString("yyyy-MM-dd HH:mm:ss") : null;
-            startTerminalId = w.StartTerminalId;
-            stopTerminalId = w.StopTerminalId;
-            timeAmount = w.GetTimeAmount();
-            workingTimeId = w.ServerId;
-            _finishStatus = w.FinishStatus;
+            id = workTime.Id;
+            userId = workTime.UserId;
+            revisionId = workTime.RevId;
+            startDateTime = workTime.StartDateTime.ToString("yyyy-MM-dd HH:mm:ss");
+            stopDateTime = workTime.StopDateTime > workTime.StartDateTime ? workTime.StopDateTime.ToString("yyyy-MM-dd HH:mm:ss") : null;
+            startTerminalId = workTime.StartTerminalId;
+            stopTerminalId = workTime.StopTerminalId;
+            timeAmount = workTime.GetTimeAmount();
+            workingTimeId = workTime.ServerId;
+            _finishStatus = workTime.FinishStatus;
         }
 
         public int id { get; set; }
