@@ -40,14 +40,14 @@ namespace TimeTracking.Model
         /// Shared cache and pooling let several contexts in the process share SQLite connections to
         /// the same file.
         /// </summary>
-        public string cs => "Data Source=" + dbPath + ";Cache=Shared;Pooling=True;";
+        public string ConnectionString => "Data Source=" + dbPath + ";Cache=Shared;Pooling=True;";
 
         protected override void OnConfiguring(DbContextOptionsBuilder options)
         {
             // Options passed in through the constructor win; SQLite with the local path is used
             // only when none were given.
             if (!options.IsConfigured)
-                options.UseSqlite(cs);
+                options.UseSqlite(ConnectionString);
         }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)

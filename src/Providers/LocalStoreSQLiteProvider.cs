@@ -47,7 +47,7 @@ namespace TimeTracking.Providers
                 db.Database.Migrate();
 
                 db.Database.CloseConnection();
-                _logger.LogInformation($"DB is ready, path {db.cs}!");
+                _logger.LogInformation($"DB is ready, path {db.ConnectionString}!");
             }
             IsReady = true;
         }
@@ -65,11 +65,9 @@ namespace TimeTracking.Providers
                     // overwritten with an older row.
                     lock (_loginLock)
                         _loginResult = db.LoginResults.AsNoTracking().FirstOrDefault();
-                    List<UserProfile> userProfiles = await db.UserProfiles.AsNoTracking().ToListAsync().ConfigureAwait(false);
-                    _userProfiles = userProfiles;
-                    List<WorkingTaskBase> workingTasks = await db.Tasks.AsNoTracking().ToListAsync().ConfigureAwait(false);
-                    _workingTasks = workingTasks;
-                };
+                    _userProfiles = await db.UserProfiles.AsNoTracking().ToListAsync().ConfigureAwait(false);
+                    _workingTasks = await db.Tasks.AsNoTracking().ToListAsync().ConfigureAwait(false);
+                }
             }
             catch (Exception e)
             {
@@ -130,21 +128,21 @@ namespace TimeTracking.Providers
             
         }
 
-        public async Task LogCardAuth(CardLogin cl)
+        public async Task LogCardAuth(CardLogin cardLogin)
         {
             try
             {
                 using (var db = new Context())
                 {
                     _logger.LogWarning("add");
-                    await db.CardLogs.AddAsync(cl);
+                    await db.CardLogs.AddAsync(cardLogin);
                     await db.SaveChangesAsync();
                     _logger.LogWarning("SaveChanges done");
                 }
             }
             catch (Exception e)
             {
-                _logger.LogError(e, $"Error on LocalStoreSQLiteProvider.LogCardAuth, loginResult: {cl}, msg: {e.Message}");
+                _logger.LogError(e, $"Error on LocalStoreSQLiteProvider.LogCardAuth, loginResult: {cardLogin}, msg: {e.Message}");
             }
         }
         public void SetLoginResult(LoginResult loginResult)

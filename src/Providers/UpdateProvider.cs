@@ -29,7 +29,7 @@ namespace TimeTracking.Providers
         private readonly IConfiguration _config;
         private bool checkByUser;
         public static string packagePath;
-        private ElectronNET.API.BrowserWindow _guardWindow = null;
+        private ElectronNET.API.BrowserWindow _updateWindow = null;
         private string percent = string.Empty;
         public string CurrentAppVersion { get; set; } = default!;
         public string NewAppVersion { get; set; } = default!;
@@ -219,11 +219,11 @@ namespace TimeTracking.Providers
         public void LogOutAndCloseWindow()
         {
             _logger.LogInformation("LogOutAndCloseWindow");
-            var logouttask = authService.Logout();
+            var logoutTask = authService.Logout();
             _logger.LogInformation("Logout");
             // Waits for the logout to finish before notifying the logout and closing the message
             // window.
-            Task.WaitAll(logouttask);
+            Task.WaitAll(logoutTask);
             _appStateService.NotifyIsUserLoggedOut();
             _logger.LogInformation("Logout after wait");
             CloseWindow();
@@ -247,16 +247,16 @@ namespace TimeTracking.Providers
             _logger.LogInformation($"AppHaveToBeUpdated 1.2");
             _logger.LogInformation($"AppHaveToBeUpdated NewAppVersion {NewAppVersion ?? "null"} , percent {percent ?? "00"}, IsUpdateAvailable {IsUpdateAvailable}");
             // Shows the obsolete-version window when no update is flagged or no download progress
-            // has been seen yet. The _guardWindow check keeps this to a single message window.
+            // has been seen yet. The _updateWindow check keeps this to a single message window.
             if (!IsUpdateAvailable || string.IsNullOrEmpty(percent))
             {
                 _logger.LogInformation("AppHaveToBeUpdated 2");
-                if (_guardWindow == null)
+                if (_updateWindow == null)
                 {
 
                     Startup.Window.Restore();
                     _logger.LogInformation("SHOW ObsoleteAppVersionMessage");
-                    _guardWindow = _messageWindowFactory.CreateUpdateWindowAsync("ObsoleteAppVersionMessage").Result;
+                    _updateWindow = _messageWindowFactory.CreateUpdateWindowAsync("ObsoleteAppVersionMessage").Result;
                 }
             }
             _logger.LogInformation("AppHaveToBeUpdated 3");
@@ -266,11 +266,11 @@ namespace TimeTracking.Providers
         {
             // Only one message window exists at a time. Later calls do nothing until CloseWindow
             // destroys the window and clears the field.
-            if (_guardWindow == null)
+            if (_updateWindow == null)
             {
                 Startup.Window.Restore();
                 _logger.LogInformation("SHOW UpdateMessage window");
-                _guardWindow = await _messageWindowFactory.CreateUpdateWindowAsync("UpdateMessage");
+                _updateWindow = await _messageWindowFactory.CreateUpdateWindowAsync("UpdateMessage");
             }
         }
 
@@ -284,10 +284,8 @@ namespace TimeTracking.Providers
 
         private async Task GetCurrentAppVersionToLog()
         {
-            var currentVersion = await ElectronNET.API.Electron.App.GetVersionAsync().ConfigureAwait(false);
-            this.CurrentAppVersion = currentVersion;
-            var updateText = $" updater guid {guid}, current version {CurrentAppVersion}";
-            _logger.LogInformation(updateText);
+            this.CurrentAppVersion = await ElectronNET.API.Electron.App.GetVersionAsync().ConfigureAwait(false);
+            _logger.LogInformation($" updater guid {guid}, current version {CurrentAppVersion}");
         }
 
         private void _appStateService_OnAllStoppedAndSyncToAppUpdate()
@@ -375,10 +373,10 @@ namespace TimeTracking.Providers
         public void CloseWindow()
         {
             _logger.LogInformation("close update msg window");
-            if (_guardWindow != null)
+            if (_updateWindow != null)
             {
-                _guardWindow.Destroy();
-                _guardWindow = null;
+                _updateWindow.Destroy();
+                _updateWindow = null;
             }
         }
 

@@ -57,9 +57,9 @@ public class AuthService : IAuthService
 
     public async Task<CardLogin> Login(LoginModel loginModel)
     {
-        using (var c = new Model.Context())
+        using (var db = new Model.Context())
         {
-            UserProfile userProfile = c.UserProfiles.AsNoTracking().FirstOrDefault(u => u.CardCode.Equals(loginModel.Email));   // Only for admin or for lead
+            UserProfile userProfile = db.UserProfiles.AsNoTracking().FirstOrDefault(u => u.CardCode.Equals(loginModel.Email));   // Only for admin or for lead
             if (userProfile != null)
             {
                 ((ApiAuthenticationStateProvider)_authenticationStateProvider).MarkUserAsAuthenticated(loginModel.Email);

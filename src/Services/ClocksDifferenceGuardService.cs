@@ -34,7 +34,7 @@ namespace TimeTracking.Services {
             Console.WriteLine("ClocksDifferenceGuardService C O N S T R U C T O R");
         }
 
-        private void _appStateService_OnChangedDateTimeAllert() {
+        private void _appStateService_OnChangedDateTimeAlert() {
             FireWindow().Wait();
         }
 

@@ -27,7 +27,7 @@ namespace TimeTracking.Services
             _logger.LogInformation("WorkWithoutTimeRegisterGuardService config");
             _timer.Elapsed += GuardWindowTimerElapsed;
             _timer.Interval = timerTime;
-            _appStateService.OnIsWorkTimeCountingChanged += AppStateService_OnIsWorkTimeCountingChanged; ;
+            _appStateService.OnIsWorkTimeCountingChanged += AppStateService_OnIsWorkTimeCountingChanged;
             AppStateService_OnIsWorkTimeCountingChanged();
             _messageWindowFactory = messageWindowFactory;
         }
