@@ -27,7 +27,7 @@ namespace TimeTracking.Model
         /// </summary>
         public TimeSpan TimeOffset { get; private set; }
         /// <summary>
-        /// TimeOffeset in seconds
+        /// TimeOffset in seconds
         /// </summary>
         public double TimeDiff { get; private set; }
         #endregion

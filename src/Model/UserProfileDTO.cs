@@ -21,7 +21,7 @@ namespace TimeTracking.Model
         /// <summary>
         /// Daily norm per weekday, one property for each day 1 to 7.
         /// </summary>
-        public Dayworkingtimenorm dayWorkingTimeNorm { get; set; }
+        public DayWorkingTimeNorm dayWorkingTimeNorm { get; set; }
         /// <summary>
         /// is place where user works. Storeboxes, Workshops etc.
         /// </summary>
@@ -47,7 +47,7 @@ namespace TimeTracking.Model
         public int allowRegisterOnGhostTask { get; set; } = 0; //default false
     }
 
-    public class Dayworkingtimenorm
+    public class DayWorkingTimeNorm
     {
         /// <summary>
         /// Names start with an underscore because the JSON keys are digits.

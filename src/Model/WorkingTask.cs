@@ -29,7 +29,7 @@ namespace TimeTracking.Model
             SetStartDateAndIsRunning(startDateTime);
         }
 
-        #region [BaseTAsk shadow properties]
+        #region [BaseTask shadow properties]
         public Int32 Id { get => BaseTask.Id; }
         public Int32 TaskId { get => BaseTask.TaskId; }
         public string TaskName { get => BaseTask.TaskName; }

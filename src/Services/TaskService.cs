@@ -153,7 +153,7 @@ namespace TimeTracking.Services
 
                 // STEP 2: PROTECTION - Check if tasks have unsynced WorkTime
                 var revisionIdsWithUnsynced = await db.WorkTime
-                    .Where(w => (!w.IsStartSync || !w.IsStopSync) && w.FinishStatus != 0)
+                    .Where(w => (!w.IsStartSync || !w.IsStopSync) && w.FinishStatus != (int)FinishStatus.InProgress)
                     .Select(w => w.RevId)
                     .Distinct()
                     .ToListAsync();
@@ -252,7 +252,7 @@ namespace TimeTracking.Services
             // The keys are this user's running work times. A RevId with several open rows keeps
             // the start time of the first row returned.
             var workingTimeLookup = (await dbContext.WorkTime.AsNoTracking()
-                .Where(w => w.FinishStatus == 0 && w.UserId == UserId)
+                .Where(w => w.FinishStatus == (int)FinishStatus.InProgress && w.UserId == UserId)
                 .ToListAsync())
                 .GroupBy(w => w.RevId)
                 .ToDictionary(g => g.Key, g => g.First().StartDateTime);
@@ -320,7 +320,7 @@ namespace TimeTracking.Services
                 {
                     currentWorkTimes = await db.WorkTime
                         .AsNoTracking()
-                        .Where(w => w.FinishStatus == 0)
+                        .Where(w => w.FinishStatus == (int)FinishStatus.InProgress)
                         .ToListAsync();
                     activeWorkTimeLookup = currentWorkTimes
                         .GroupBy(w => (w.RevId, w.UserId))
@@ -790,7 +790,7 @@ namespace TimeTracking.Services
                     .ToListAsync();
 
                 var revisionIdsWithUnsynced = await db.WorkTime
-                    .Where(w => (!w.IsStartSync || !w.IsStopSync) && w.FinishStatus != 0)
+                    .Where(w => (!w.IsStartSync || !w.IsStopSync) && w.FinishStatus != (int)FinishStatus.InProgress)
                     .Select(w => w.RevId)
                     .Distinct()
                     .ToListAsync();

@@ -290,7 +290,7 @@ public class WorkBreakService : IDisposable
     // Do NOT stop tasks from API_IMPORT or other terminals.
     var runningTasks = await dbContext.WorkTime.Where(w =>
       w.UserId == userId &&
-      w.FinishStatus == 0 && // Still running
+      w.FinishStatus == (int)FinishStatus.InProgress && // Still running
       !(w.RevId == 0 && w.TaskId == 0) && // Not break markers
       w.StartDateTime < breakStartDT &&
       w.StartTerminalId != null &&
@@ -322,7 +322,7 @@ public class WorkBreakService : IDisposable
       w.UserId == userId &&
       w.RevId == 0 && w.TaskId == 0 &&
       w.StartDateTime == breakEntryStart &&
-      w.FinishStatus == 0
+      w.FinishStatus == (int)FinishStatus.InProgress
     ).ConfigureAwait(false);
 
     if (openBreakEntry != null)
@@ -334,7 +334,7 @@ public class WorkBreakService : IDisposable
       // Duration is taken from the entry's own start, which equals breakEntryStart by the query
       // above; for a 12:00-12:30 break it is 1800.
       openBreakEntry.TimeAmount = (int)(breakEntryStop - openBreakEntry.StartDateTime).TotalSeconds;
-      openBreakEntry.FinishStatus = 11; // AutoFinishForBreak
+      openBreakEntry.FinishStatus = (int)FinishStatus.AutoFinishForBreak;
       openBreakEntry.IsStopSync = false;
       dbContext.WorkTime.Update(openBreakEntry);
       await dbContext.SaveChangesAsync().ConfigureAwait(false);
@@ -368,7 +368,7 @@ public class WorkBreakService : IDisposable
             StartDateTime = breakEntryStart,
             StopDateTime = breakEntryStop,
             TimeAmount = (int)(breakEntryStop - breakEntryStart).TotalSeconds,
-            FinishStatus = 11, // AutoFinishForBreak
+            FinishStatus = (int)FinishStatus.AutoFinishForBreak,
             IsStartSync = false,
             IsStopSync = false
           }).ConfigureAwait(false);
@@ -456,7 +456,7 @@ public class WorkBreakService : IDisposable
     // Check if user is now working again (logged in after break)
     var isWorking = await dbContext.WorkTime.AnyAsync(w =>
       w.UserId == userId &&
-      w.FinishStatus == 0 &&
+      w.FinishStatus == (int)FinishStatus.InProgress &&
       !(w.RevId == 0 && w.TaskId == 0)
     ).ConfigureAwait(false);
 
@@ -505,7 +505,7 @@ public class WorkBreakService : IDisposable
       CardCode = taskToRestart.CardCode,
       StartTerminalId = terminalId ?? "BREAK_AUTO",
       StartDateTime = taskRestartTime,
-      FinishStatus = 0,
+      FinishStatus = (int)FinishStatus.InProgress,
       IsStartSync = false,
       IsStopSync = false
     };
@@ -578,7 +578,7 @@ public class WorkBreakService : IDisposable
     var staleBreakEntries = await dbContext.WorkTime
       .Where(w =>
         w.RevId == 0 && w.TaskId == 0 &&
-        w.FinishStatus == 0 &&
+        w.FinishStatus == (int)FinishStatus.InProgress &&
         w.StartDateTime < todayStart)
       .ToListAsync()
       .ConfigureAwait(false);
@@ -621,7 +621,7 @@ public class WorkBreakService : IDisposable
         stale.TimeAmount = 0;
       }
 
-      stale.FinishStatus = 11; // AutoFinishForBreak
+      stale.FinishStatus = (int)FinishStatus.AutoFinishForBreak;
       stale.IsStopSync = false;
       dbContext.WorkTime.Update(stale);
 
@@ -785,7 +785,7 @@ public class WorkBreakService : IDisposable
 
     // Find all entries from past days that are still running or have no stop
     var pastEntries = await dbContext.WorkTime
-      .Where(w => w.FinishStatus == 0 &&
+      .Where(w => w.FinishStatus == (int)FinishStatus.InProgress &&
                   !(w.RevId == 0 && w.TaskId == 0) &&
                   w.StartDateTime < todayStart)
       .OrderBy(w => w.StartDateTime)
@@ -843,7 +843,7 @@ public class WorkBreakService : IDisposable
       w.RevId == 0 && w.TaskId == 0 &&
       w.StartDateTime >= sessionDayStart &&
       w.StartDateTime <= sessionDayEnd &&
-      w.FinishStatus == 11
+      w.FinishStatus == (int)FinishStatus.AutoFinishForBreak
     ).ConfigureAwait(false);
 
     if (existingSplit)
@@ -942,7 +942,7 @@ public class WorkBreakService : IDisposable
     entry.StopDateTime = firstBreakStart;
     // Clamped at zero, though the filter above keeps the first break after the session start.
     entry.TimeAmount = (int)Math.Max(0, (entry.StopDateTime - entry.StartDateTime).TotalSeconds);
-    entry.FinishStatus = 11; // AutoFinishForBreak
+    entry.FinishStatus = (int)FinishStatus.AutoFinishForBreak;
     entry.StopTerminalId = terminalId;
     entry.IsStopSync = false;
     dbContext.WorkTime.Update(entry);
@@ -975,7 +975,7 @@ public class WorkBreakService : IDisposable
           StartDateTime = breakStartSafe,
           StopDateTime = breakEndSafe,
           TimeAmount = (int)(breakEndSafe - breakStartSafe).TotalSeconds,
-          FinishStatus = 11,  // AutoFinishForBreak
+          FinishStatus = (int)FinishStatus.AutoFinishForBreak,
           IsStartSync = false,
           IsStopSync = false
         });
@@ -1002,7 +1002,7 @@ public class WorkBreakService : IDisposable
             StartDateTime = workStart,
             StopDateTime = workEnd,
             TimeAmount = (int)(workEnd - workStart).TotalSeconds,
-            FinishStatus = 11,  // AutoFinishForBreak
+            FinishStatus = (int)FinishStatus.AutoFinishForBreak,
             IsStartSync = false,
             IsStopSync = false
           });
@@ -1028,7 +1028,7 @@ public class WorkBreakService : IDisposable
             StartDateTime = workStart,
             StopDateTime = dayEnd,
             TimeAmount = (int)(dayEnd - workStart).TotalSeconds,
-            FinishStatus = 11,  // AutoFinishForBreak
+            FinishStatus = (int)FinishStatus.AutoFinishForBreak,
             IsStartSync = false,
             IsStopSync = false
           });
@@ -1049,7 +1049,7 @@ public class WorkBreakService : IDisposable
           CardCode = entry.CardCode,
           StartTerminalId = entry.StartTerminalId,
           StartDateTime = nextDayStart,
-          FinishStatus = 0,  // NotFinished
+          FinishStatus = (int)FinishStatus.InProgress,
           IsStartSync = false,
           IsStopSync = false
         });

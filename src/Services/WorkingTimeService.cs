@@ -147,7 +147,7 @@ namespace TimeTracking.Services
                 var unsyncedStops = db.WorkTime
                     .Where(w => w.IsStartSync
                             && !w.IsStopSync
-                            && w.FinishStatus != 0
+                            && w.FinishStatus != (int)FinishStatus.InProgress
                             && w.FinishStatus != 69)
                     .OrderBy(w => w.StopDateTime)
                     .Take(20)
@@ -371,7 +371,6 @@ namespace TimeTracking.Services
                                 (w.FinishStatus == (int)FinishStatus.InProgress || w.StopDateTime >= yesterday))
                     .ToListAsync();
 
-                var allWorkTimes = workTimesForRangeChecks;
                 using var transaction = db.Database.BeginTransaction();
                 try
                 {
@@ -437,7 +436,7 @@ namespace TimeTracking.Services
                         {
                             // Owner terminal -> restart only if user still has remaining daily worktime
                             var workedSecondsBeforeMidnight = CalculateWorkedSecondsForRange(
-                                allWorkTimes.Where(w => w.UserId == running.UserId), yesterday, endOfYesterday);
+                                workTimesForRangeChecks.Where(w => w.UserId == running.UserId), yesterday, endOfYesterday);
 
                             // Add is the second operand, so a user is marked as restarted only
                             // when they are under the limit. Repeated running rows for the same
