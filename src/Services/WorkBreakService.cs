@@ -959,10 +959,7 @@ public class WorkBreakService : IDisposable
       var currBreakStart = sessionDate.Add(mergedBreaks[i].Start.ToTimeSpan());
       var currBreakEnd = sessionDate.Add(mergedBreaks[i].End.ToTimeSpan());
 
-      var breakStartSafe = currBreakStart;
-      var breakEndSafe = currBreakEnd;
-
-      if (breakEndSafe > breakStartSafe)
+      if (currBreakEnd > currBreakStart)
       {
         dbContext.WorkTime.Add(new WorkTime
         {
@@ -972,15 +969,15 @@ public class WorkBreakService : IDisposable
           CardCode = entry.CardCode,
           StartTerminalId = entry.StartTerminalId,
           StopTerminalId = terminalId,
-          StartDateTime = breakStartSafe,
-          StopDateTime = breakEndSafe,
-          TimeAmount = (int)(breakEndSafe - breakStartSafe).TotalSeconds,
+          StartDateTime = currBreakStart,
+          StopDateTime = currBreakEnd,
+          TimeAmount = (int)(currBreakEnd - currBreakStart).TotalSeconds,
           FinishStatus = (int)FinishStatus.AutoFinishForBreak,
           IsStartSync = false,
           IsStopSync = false
         });
 
-        _logger.LogInformation("   Segment {N} (break): {BS:HH:mm:ss} → {BE:HH:mm:ss}", segmentNum, breakStartSafe, breakEndSafe);
+        _logger.LogInformation("   Segment {N} (break): {BS:HH:mm:ss} → {BE:HH:mm:ss}", segmentNum, currBreakStart, currBreakEnd);
         segmentNum++;
       }
 

@@ -741,16 +741,16 @@ namespace TimeTracking.Services
         /// <param name="runningWorkTimes"> List of tasks that are currently running (if stay empty then stop all)</param>
         public async Task<bool> SyncRunningTaskWithWBAsync(List<WorkingTask> runningWorkTimes)
         {
-            bool allWorkTimeLocalStopped = false;
+            bool anyLocalWorkTimeRunning = false;
 
             using (var db = new Model.Context())
             {
                 // Check whether any task is still running locally
-                allWorkTimeLocalStopped = await db.WorkTime.AnyAsync(w => w.FinishStatus == (int)FinishStatus.InProgress && !(w.RevId == 0 && w.TaskId == 0));
+                anyLocalWorkTimeRunning = await db.WorkTime.AnyAsync(w => w.FinishStatus == (int)FinishStatus.InProgress && !(w.RevId == 0 && w.TaskId == 0));
             }
 
             // If no running tasks from server, but some is running on terminal
-            if (runningWorkTimes.Count == 0 && allWorkTimeLocalStopped)
+            if (runningWorkTimes.Count == 0 && anyLocalWorkTimeRunning)
             {
                 _logger.LogDebug("Get tasks from server, any is working, but some was working on local");
                 // With an empty server list, every running task of the current user is stopped and
