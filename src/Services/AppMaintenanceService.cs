@@ -8,13 +8,13 @@ namespace TimeTracking.Services;
 
 public class AppMaintenanceService : IDisposable
 {
-    #region Depedency
+    #region Dependency
 
     private readonly ILogger<AppMaintenanceService> _logger;
     private readonly AppStateEventHelper _appStateService;
     private readonly IConfiguration _config;
 
-    #endregion Depedency
+    #endregion Dependency
 
     #region Settings from appsettings.json
 

@@ -22,7 +22,7 @@ namespace TimeTracking.Services
         private Task? _backgroundTask;
         private DateTime? _lastSuccessfulSync;
         private bool _isFirstSync = true;
-        private static string? _wwwrootPath;
+        private static string? _imagesPath;
 
         public UserProfileService(
             LocalStoreSQLiteProvider localStoreProvider,
@@ -53,10 +53,10 @@ namespace TimeTracking.Services
         /// </summary>
         private string GetImagesPath()
         {
-            if (_wwwrootPath != null)
+            if (_imagesPath != null)
             {
-                _logger.LogDebug("🔄 Using cached wwwroot path: {Path}", _wwwrootPath);
-                return _wwwrootPath;
+                _logger.LogDebug("🔄 Using cached wwwroot path: {Path}", _imagesPath);
+                return _imagesPath;
             }
 
             try
@@ -94,9 +94,9 @@ namespace TimeTracking.Services
                     _logger.LogError(permEx, "❌ NO WRITE PERMISSIONS to images path: {Path}", imagesPath);
                 }
                 
-                _wwwrootPath = imagesPath;
-                _logger.LogInformation("✅ Images path set to: {Path}", _wwwrootPath);
-                return _wwwrootPath;
+                _imagesPath = imagesPath;
+                _logger.LogInformation("✅ Images path set to: {Path}", _imagesPath);
+                return _imagesPath;
             }
             catch (Exception ex)
             {
@@ -105,8 +105,8 @@ namespace TimeTracking.Services
                 // the place of the base directory, and that fallback is cached too.
                 var fallbackPath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "images");
                 _logger.LogWarning("⚠️ Using fallback path: {FallbackPath}", fallbackPath);
-                _wwwrootPath = fallbackPath;
-                return _wwwrootPath;
+                _imagesPath = fallbackPath;
+                return _imagesPath;
             }
         }
 
