@@ -262,7 +262,7 @@ namespace TimeTracking.Components
 
                 appStateEventHelper.OnWorkBreaksSynced += OnBreaksSynced;
 
-                // ◀◀◀ START COUNTDOWN IMMEDIATELY FROM EXISTING BREAK
+                // Start the countdown at once for the break already running
                 _isCountdownActive = true;
                 timeToStopInSeconds = _countdownSeconds;
                 // Started without awaiting so that initialization finishes and the break screen
@@ -536,7 +536,7 @@ namespace TimeTracking.Components
         /// </summary>
         protected async Task StartTaskProcedure(int? startedId)
         {
-            // ◀◀◀ CHECK IF USER IS IN BREAK
+            // Check if the user is in a break
             if (_isInBreak)
             {
                 if (_breakEndTime.HasValue)

@@ -23,7 +23,7 @@ namespace TimeTracking.Pages
     [Route("/login")]
     public class Login : ComponentBase, IDisposable
     {
-        // ✅ Zmienna prywatna dla kontroli widoczności błędów
+        // Zmienna prywatna dla kontroli widoczności błędów
         private bool ShowErrors = false;
 
         /// <summary>
@@ -373,7 +373,7 @@ namespace TimeTracking.Pages
             formattedTime = now.ToString("HH:mm:ss", polishCulture);
         }
 
-        // ✅ Obsługa odczytu karty
+        // Obsługa odczytu karty
         private void HandleCardRead(string cardUID)
         {
             // Checked on the reader thread before dispatching, so no login starts while a sync
@@ -394,7 +394,7 @@ namespace TimeTracking.Pages
             });
         }
 
-        // ✅ Obsługa błędów czytnika
+        // Obsługa błędów czytnika
         private async void HandleCardReaderError(string errorMessage)
         {
             await InvokeAsync(async () =>
@@ -426,7 +426,7 @@ namespace TimeTracking.Pages
             });
         }
 
-        // ✅ Called when CardReader successfully resets
+        // Called when CardReader successfully resets
         private void HandleCardReaderReset()
         {
             _ = InvokeAsync(() =>
@@ -439,7 +439,7 @@ namespace TimeTracking.Pages
             });
         }
 
-        // ✅ Called when user clicks Reset Button
+        // Called when user clicks Reset Button
         private async Task ResetCardReader()
         {
             // Guards against double taps. The button is also disabled while the flag is set.
@@ -489,7 +489,7 @@ namespace TimeTracking.Pages
             }
         }
 
-        // ✅ Obsługa logowania
+        // Obsługa logowania
         private async Task HandleLogin()
         {
             // Same guard as in HandleCardRead, re-checked here because a sync may have started

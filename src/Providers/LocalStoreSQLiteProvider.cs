@@ -174,7 +174,7 @@ namespace TimeTracking.Providers
             {
                 using (var db = new Context())
                 {
-                    // ✅ Ищем существующий профиль по UserId
+                    // Ищем существующий профиль по UserId
                     var existingProfile = db.UserProfiles.FirstOrDefault(u => u.UserId == userProfile.UserId);
 
                     // Profiles are matched by UserId only. Fields are copied onto the tracked row,
@@ -182,7 +182,7 @@ namespace TimeTracking.Providers
                     // created.
                     if (existingProfile != null)
                     {
-                        // ✅ Обновляем существующий
+                        // Обновляем существующий
                         _logger.LogInformation($"Updating existing UserProfile: UserId={userProfile.UserId}, CardCode={userProfile.CardCode}");
 
                         existingProfile.FirstName = userProfile.FirstName;
@@ -199,12 +199,12 @@ namespace TimeTracking.Providers
                         existingProfile.UpdateAt = DateTime.Now;
                         existingProfile.CanWorkWithoutTask = userProfile.CanWorkWithoutTask;
 
-                        // ✅ Обновляем в базе
+                        // Обновляем в базе
                         db.UserProfiles.Update(existingProfile);
                     }
                     else
                     {
-                        // ✅ Добавляем новый
+                        // Добавляем новый
                         _logger.LogInformation($"Adding new UserProfile: UserId={userProfile.UserId}, CardCode={userProfile.CardCode}");
                         db.UserProfiles.Add(userProfile);
                     }

@@ -857,7 +857,7 @@ namespace TimeTracking.Services
                             // BREAK PROTECTION: Adjust stop time if it falls during break window
                             var (adjustedStopDate, breakUntilTime) = await _workBreakService.AdjustStopTimeForBreakAsync(UserId, stopDate.Value);
 
-                            currentTask.StopDateTime = adjustedStopDate;  // ✅ Break-adjusted stop time
+                            currentTask.StopDateTime = adjustedStopDate;  // Break-adjusted stop time
                             currentTask.StopTerminalId = _appStateService.TerminalId;
                             currentTask.TimeAmount = (int)(currentTask.StopDateTime - currentTask.StartDateTime).TotalSeconds;
                             currentTask.FinishStatus = (int)FinishStatus.FinishByUser;
