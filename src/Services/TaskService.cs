@@ -304,7 +304,7 @@ namespace TimeTracking.Services
                 var syncType = forceFullSync ? "FULL" : "incremental";
                 _logger.LogInformation($"🔄 RUN GetTasksAsync ({syncType} sync)");
 
-                var wats = new List<WorkingTaskBase>();
+                var tasksToAdd = new List<WorkingTaskBase>();
                 List<WorkingTaskBase> apiTasks;
 
                 using var db = new Context();
@@ -460,9 +460,9 @@ namespace TimeTracking.Services
                                     existingTask.LocalUpdateAt = DateTime.Now;
                                     db.Tasks.Update(existingTask);
                                 }
-                                else if (!wats.Any(t => t.RevisionId == task.RevisionId && t.ResponsibilityUserId == task.ResponsibilityUserId))
+                                else if (!tasksToAdd.Any(t => t.RevisionId == task.RevisionId && t.ResponsibilityUserId == task.ResponsibilityUserId))
                                 {
-                                    wats.Add(task);
+                                    tasksToAdd.Add(task);
                                     newTasks++;
                                 }
 
@@ -527,10 +527,10 @@ namespace TimeTracking.Services
                         }
                         else if (existingTask == null)
                         {
-                            // New task for this user - check if already in wats list to avoid duplicates
-                            if (!wats.Any(t => t.RevisionId == task.RevisionId && t.ResponsibilityUserId == task.ResponsibilityUserId))
+                            // New task for this user - check if already in tasksToAdd list to avoid duplicates
+                            if (!tasksToAdd.Any(t => t.RevisionId == task.RevisionId && t.ResponsibilityUserId == task.ResponsibilityUserId))
                             {
-                                wats.Add(task);
+                                tasksToAdd.Add(task);
                                 newTasks++;
                                 _logger.LogDebug($"New task: {task.TaskNumber} (RevId: {task.RevisionId}, UserId: {task.ResponsibilityUserId})");
                             }
@@ -614,10 +614,10 @@ namespace TimeTracking.Services
                     // against a key that was written since localTasks was read, because inserting
                     // an existing (RevisionId, ResponsibilityUserId) pair would make
                     // SaveChangesAsync fail.
-                    if (wats.Any())
+                    if (tasksToAdd.Any())
                     {
                         // FILTER existing tasks based on (RevisionId, ResponsibilityUserId) matching
-                        var allRevisionIds = wats.Select(w => w.RevisionId).Distinct().ToList();
+                        var allRevisionIds = tasksToAdd.Select(w => w.RevisionId).Distinct().ToList();
                         var existingCompositeKeys = await db.Tasks
                             .Where(t => allRevisionIds.Contains(t.RevisionId))
                             .Select(t => new { t.RevisionId, t.ResponsibilityUserId })
@@ -630,12 +630,12 @@ namespace TimeTracking.Services
                             // Build HashSet of existing keys for fast lookup
                             var existingKeys = existingCompositeKeys.Select(e => (e.RevisionId, e.ResponsibilityUserId)).ToHashSet();
 
-                            var originalCount = wats.Count;
+                            var originalCount = tasksToAdd.Count;
 
                             // Filter out duplicates - only add records where (RevisionId, UserId) doesn't exist in DB
-                            wats = wats.Where(t => !existingKeys.Contains((t.RevisionId, t.ResponsibilityUserId))).ToList();
+                            tasksToAdd = tasksToAdd.Where(t => !existingKeys.Contains((t.RevisionId, t.ResponsibilityUserId))).ToList();
 
-                            var filteredOutCount = originalCount - wats.Count;
+                            var filteredOutCount = originalCount - tasksToAdd.Count;
                             if (filteredOutCount > 0)
                             {
                                 _logger.LogWarning($"⚠️ Filtered out {filteredOutCount} duplicate tasks during final check");
@@ -643,10 +643,10 @@ namespace TimeTracking.Services
                             }
                         }
 
-                        if (wats.Any())
+                        if (tasksToAdd.Any())
                         {
-                            await db.Tasks.AddRangeAsync(wats);
-                            _logger.LogInformation($"Added {wats.Count} new task records to database (including cooperation users)");
+                            await db.Tasks.AddRangeAsync(tasksToAdd);
+                            _logger.LogInformation($"Added {tasksToAdd.Count} new task records to database (including cooperation users)");
                         }
                     }
 
